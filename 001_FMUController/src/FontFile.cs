@@ -1,0 +1,74 @@
+using System.IO;
+
+namespace FMUController
+{
+	/// <summary>
+	/// Class for supported font file type
+	/// </summary>
+	public static class FontFile
+	{
+		private const string EXT_FRM = ".frm";
+		private const string EXT_PCL = ".pcl";
+		private const string EXT_PRN = ".prn";
+		private const string EXT_EXP = ".exp";
+
+		/// <summary>
+		/// Checks if file path have valid print job file
+		/// </summary>
+		public static bool IsPrintJobFile(string filePath, ref FontData.SupportedPDLSubType pdlSubType)
+		{
+			bool status = false;
+			if (HasExtension(filePath, EXT_PRN))
+			{
+				status = true;
+                pdlSubType = FontData.SupportedPDLSubType.SubPDL_PRN;
+			}
+			if (HasExtension(filePath, EXT_EXP))
+			{
+				status = true;
+				//Check whether file is Adobe, fontframe or PJL Exported FMU file
+				string sContent = System.IO.File.ReadAllText(filePath);
+				if (sContent.Contains("%!PS-Adobe") && !sContent.Contains("@PJL"))
+				{
+					pdlSubType = FontData.SupportedPDLSubType.SubPDL_EXP_PS;
+				}
+				else if (!sContent.Contains("%!PS-Adobe") && sContent.Contains("@PJL"))
+				{
+					pdlSubType = FontData.SupportedPDLSubType.SubPDL_EXP_PJL;
+				}
+				else
+				{
+					pdlSubType = FontData.SupportedPDLSubType.SubPDL_EXP_PCL;
+				}
+			}
+			return status;
+		}
+
+		/// <summary>
+		/// Checks whether file path have valid extension
+		/// </summary>
+		public static bool HasExtension(string filePath, string extension)
+		{
+			bool status = false;
+			if (Path.GetExtension(filePath).Contains(extension))
+			{
+				status = true;
+			}
+			return status;
+		}
+
+		/// <summary>
+		/// Checks whether the file is valid and not empty.
+		/// </summary>
+		public static bool ValidFile(string filePath)
+		{
+			bool isValid = false;
+			FileInfo file = new FileInfo(filePath);
+			if (file.Exists && file.Length > 0)
+			{
+				isValid = true;
+			}
+			return isValid;
+		}
+	}
+}
