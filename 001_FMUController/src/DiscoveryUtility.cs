@@ -61,7 +61,7 @@ namespace FMUController
         /// </summary>
         public void DiscoveryCallback(DiscoveryCallbackType eType, PrintingDevice oDeviceFound)
         {
-            if (eType == DiscoveryCallbackType.COMPLETE)
+            if (eType == DiscoveryCallbackType.DISCOVERY_COMPLETE)
             {
                 this.IsDiscoveringPrinters = false;
                 if (this.PrinterDiscoveryComplete != null)

@@ -119,7 +119,7 @@ namespace FMUController
             {
                 if (this._persistentPrinter.GetPersistentPrinterList().GetPrinterData(strIPAddress) != null)
                 {
-                    printer.SavedState = PrinterData.UserSavedState.SAVED;
+                    printer.SavedState = PrinterData.UserSavedState.Saved;
                 }
                 return true;
             }
@@ -143,7 +143,7 @@ namespace FMUController
 
         public bool AddPrinter(PrinterData pPrinter)
         {
-            pPrinter.SavedState = FMUDataModel.PrinterData.UserSavedState.SAVED;
+            pPrinter.SavedState = FMUDataModel.PrinterData.UserSavedState.Saved;
             Telemetry.Instance.TrackInstallEvent(true, pPrinter.ModelName, "Obrefen Font Managment Utility", "15");
             return (this._persistentPrinter.AddPrinter(ref pPrinter));
         }
@@ -227,7 +227,7 @@ namespace FMUController
 
                 if (this._persistentPrinter.GetPersistentPrinterList().GetPrinterData(oPrinter.IPAddress) != null)
                 {
-                    oPrinter.SavedState = PrinterData.UserSavedState.SAVED;
+                    oPrinter.SavedState = PrinterData.UserSavedState.Saved;
                 }
                 this.DiscoveredDevice(this, oPrinter);
             }
@@ -310,23 +310,23 @@ namespace FMUController
 
             FontUtility.eFontErrorCode eStatus;
             //PCL6 and PCL5
-            if (oFont.TargetPDLType == FontData.SupportedPDLType.PCL5_PCL6 && oFont.PDLType == FontData.SupportedPDLType.OPENTYPE)
+            if (oFont.TargetPDLType == FontData.SupportedPDLType.PSANDPCL && oFont.PDLType == FontData.SupportedPDLType.TTF)
             {
-                FontUtility.eFontErrorCode bPCL6Status = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PCL6_PDL_XL);
-                FontUtility.eFontErrorCode bPCL5Status = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PCL5_PDL);
+                FontUtility.eFontErrorCode bPCL6Status = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PS);
+                FontUtility.eFontErrorCode bPCL5Status = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PCL);
                 // The two results are combined with a bitwise AND, so the outcome depends on the
                 // numeric values of eFontErrorCode.
                 eStatus = bPCL6Status & bPCL5Status;
             }
             //PCL6
-            else if (oFont.TargetPDLType == FontData.SupportedPDLType.PCL6_PDL_XL)
+            else if (oFont.TargetPDLType == FontData.SupportedPDLType.PS)
             {
-                eStatus = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PCL6_PDL_XL);
+                eStatus = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PS);
             }
             //PCL5
-            else if (oFont.TargetPDLType == FontData.SupportedPDLType.PCL5_PDL)
+            else if (oFont.TargetPDLType == FontData.SupportedPDLType.PCL)
             {
-                eStatus = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PCL5_PDL);
+                eStatus = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PCL);
             }
 
             else
@@ -337,7 +337,7 @@ namespace FMUController
             return eStatus;
         }
 
-        public FontUtility.eFontErrorCode ExportFontListToFile(PrinterData oPrinter, FontData oFont, string strFilePath, FontData.SupportedPDLType FontTypeFlag = FontData.SupportedPDLType.NA)
+        public FontUtility.eFontErrorCode ExportFontListToFile(PrinterData oPrinter, FontData oFont, string strFilePath, FontData.SupportedPDLType FontTypeFlag = FontData.SupportedPDLType.EMPTY)
         {
             // Export uses the same send path, with the export flag set and a target file path.
             return this._fontUtility.SendFontToPrinter(oPrinter, oFont, true, strFilePath, FontTypeFlag);

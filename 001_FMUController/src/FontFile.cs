@@ -1,3 +1,4 @@
+using FMUDataModel;
 using System.IO;
 
 namespace FMUController
@@ -21,7 +22,7 @@ namespace FMUController
 			if (HasExtension(filePath, EXT_PRN))
 			{
 				status = true;
-                pdlSubType = FontData.SupportedPDLSubType.SubPDL_PRN;
+                pdlSubType = FontData.SupportedPDLSubType.PRN_File;
 			}
 			if (HasExtension(filePath, EXT_EXP))
 			{
@@ -30,15 +31,15 @@ namespace FMUController
 				string sContent = System.IO.File.ReadAllText(filePath);
 				if (sContent.Contains("%!PS-Adobe") && !sContent.Contains("@PJL"))
 				{
-					pdlSubType = FontData.SupportedPDLSubType.SubPDL_EXP_PS;
+					pdlSubType = FontData.SupportedPDLSubType.EXP_PS_File;
 				}
 				else if (!sContent.Contains("%!PS-Adobe") && sContent.Contains("@PJL"))
 				{
-					pdlSubType = FontData.SupportedPDLSubType.SubPDL_EXP_PJL;
+					pdlSubType = FontData.SupportedPDLSubType.EXP_File;
 				}
 				else
 				{
-					pdlSubType = FontData.SupportedPDLSubType.SubPDL_EXP_PCL;
+					pdlSubType = FontData.SupportedPDLSubType.EXP_PCL_File;
 				}
 			}
 			return status;

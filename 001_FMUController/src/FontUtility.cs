@@ -417,35 +417,35 @@ namespace FMUController
                         if (fnt.FontName.Equals(fntFilesData.FileName) ||
                             fnt.FontName.Equals(TrimPsFontName(fntFilesData.FileName)) ||
                             fnt.FontFileName.Equals(fontFilename, StringComparison.OrdinalIgnoreCase) ||
-                            ((fnt.PDLType == FontData.SupportedPDLType.PCLXLType ||
-                            fnt.PDLType == FontData.SupportedPDLType.PostScriptType42) && fnt.FontName.Equals(fontData.PSFontName)))
+                            ((fnt.PDLType == FontData.SupportedPDLType.PSForm ||
+                            fnt.PDLType == FontData.SupportedPDLType.PS) && fnt.FontName.Equals(fontData.PSFontName)))
                         {
                             // A TrueType file can be converted both ways. If the printer already
                             // holds one form, that conversion is removed, and a trial conversion
                             // to the other form decides whether the file is still offered. A
                             // nonzero result marks it as existing.
-                            if (fntFilesData.FontType == FontData.SupportedPDLType.TRUETYPE_FONT)
+                            if (fntFilesData.FontType == FontData.SupportedPDLType.TTF)
                             {
-                                if (fnt.PDLType == FontData.SupportedPDLType.PCLType
-                                    || fnt.PDLType == FontData.SupportedPDLType.Type1)
+                                if (fnt.PDLType == FontData.SupportedPDLType.PCL
+                                    || fnt.PDLType == FontData.SupportedPDLType.PCLMacro)
                                 {
                                     IsTTFCheck1 = true;
                                     // The trial conversion writes the same temp output files as a
                                     // real download.
-                                    FontUtility.eFontErrorCode ret = CheckForFontFileValid(oPrinterData, fnt, false, "", FontData.SupportedPDLType.PostScriptType42);
-                                    fntFilesData.TTFSupportedConversion &= ~FontData.eTTFSupportedConversion.VECTOR_TO_PCL;
+                                    FontUtility.eFontErrorCode ret = CheckForFontFileValid(oPrinterData, fnt, false, "", FontData.SupportedPDLType.PS);
+                                    fntFilesData.TTFSupportedConversion &= ~FontData.eTTFSupportedConversion.PCL;
                                     if (ret != 0)
                                     {
                                         fntFilesData.IsExist = true;
                                     }
                                 }
 
-                                if (fnt.PDLType == FontData.SupportedPDLType.PCLXLType
-                                    || fnt.PDLType == FontData.SupportedPDLType.PostScriptType42)
+                                if (fnt.PDLType == FontData.SupportedPDLType.PSForm
+                                    || fnt.PDLType == FontData.SupportedPDLType.PS)
                                 {
                                     IsTTFCheck2 = true;
-                                    FontUtility.eFontErrorCode ret = CheckForFontFileValid(oPrinterData, fnt, false, "", FontData.SupportedPDLType.PCLType);
-                                    fntFilesData.TTFSupportedConversion &= ~FontData.eTTFSupportedConversion.VECTOR_TO_PS;
+                                    FontUtility.eFontErrorCode ret = CheckForFontFileValid(oPrinterData, fnt, false, "", FontData.SupportedPDLType.PCL);
+                                    fntFilesData.TTFSupportedConversion &= ~FontData.eTTFSupportedConversion.PS;
                                     if (ret != 0)
                                     {
                                         fntFilesData.IsExist = true;
@@ -458,12 +458,12 @@ namespace FMUController
                                 // TrueType. Otherwise the file counts as present. For example, a
                                 // printer holding only the PCL form clears VECTOR_TO_PCL, and if
                                 // VECTOR_TO_PS is still set the file stays offered for PS.
-                                if ((!IsTTFCheck1 || ((fntFilesData.TTFSupportedConversion & FontData.eTTFSupportedConversion.VECTOR_TO_PS) == FontData.eTTFSupportedConversion.VECTOR_TO_PS))
+                                if ((!IsTTFCheck1 || ((fntFilesData.TTFSupportedConversion & FontData.eTTFSupportedConversion.PS) == FontData.eTTFSupportedConversion.PS))
                                     && oPrinterData.PSSupport
-                                    && (!IsTTFCheck2 || ((fntFilesData.TTFSupportedConversion & FontData.eTTFSupportedConversion.VECTOR_TO_PCL) == FontData.eTTFSupportedConversion.VECTOR_TO_PCL))
+                                    && (!IsTTFCheck2 || ((fntFilesData.TTFSupportedConversion & FontData.eTTFSupportedConversion.PCL) == FontData.eTTFSupportedConversion.PCL))
                                     && oPrinterData.PCLSupport
                                     && !(IsTTFCheck1 && IsTTFCheck2)
-                                    && fnt.PDLType != FontData.SupportedPDLType.TRUETYPE_FONT)
+                                    && fnt.PDLType != FontData.SupportedPDLType.TTF)
                                 {
                                     continue;
                                 }
@@ -485,8 +485,8 @@ namespace FMUController
                     // targets that PDL are shown as already present.
                     if (oPrinterData.PSSupport == false)
                     {
-                        fntFilesData.TTFSupportedConversion &= ~FontData.eTTFSupportedConversion.VECTOR_TO_PS;
-                        if (fontData.PDLSubType == FontData.SupportedPDLSubType.FONTTYPE_PSFONT)
+                        fntFilesData.TTFSupportedConversion &= ~FontData.eTTFSupportedConversion.PS;
+                        if (fontData.PDLSubType == FontData.SupportedPDLSubType.PS_Type1)
                         {
                             fntFilesData.IsExist = true;
                         }
@@ -494,8 +494,8 @@ namespace FMUController
 
                     if (oPrinterData.PCLSupport == false)
                     {
-                        fntFilesData.TTFSupportedConversion &= ~FontData.eTTFSupportedConversion.VECTOR_TO_PCL;
-                        if (fontData.PDLSubType == FontData.SupportedPDLSubType.FONTTYPE_PCLFONT)
+                        fntFilesData.TTFSupportedConversion &= ~FontData.eTTFSupportedConversion.PCL;
+                        if (fontData.PDLSubType == FontData.SupportedPDLSubType.PCL_TrueType)
                         {
                             fntFilesData.IsExist = true;
                         }
@@ -570,16 +570,16 @@ namespace FMUController
             StringBuilder sFontName = new StringBuilder(256);
             StringBuilder sPSFontName = new StringBuilder(256);
 
-            fontData.PDLType = FontData.SupportedPDLType.Unknown;
-            fontData.PDLSubType = FontData.SupportedPDLSubType.Unknown;
+            fontData.PDLType = FontData.SupportedPDLType.Unknown_PDL;
+            fontData.PDLSubType = FontData.SupportedPDLSubType.Unknown_PDL;
 
             int ret = (int)_converterUtil.GetFontTypeName(strFilePath, sFontName, sPSFontName, ref PrintingFontType);
             if (ret != 0)
             {
-                FontData.SupportedPDLSubType iPrintJobType = FontData.SupportedPDLSubType.PRINTJOBTYPE_REPLACE;
+                FontData.SupportedPDLSubType iPrintJobType = FontData.SupportedPDLSubType.Unknown_PDL;
                 if (FontFile.IsPrintJobFile(strFilePath, ref iPrintJobType))
                 {
-                    fontData.PDLType = FontData.SupportedPDLType.PrintJobType;
+                    fontData.PDLType = FontData.SupportedPDLType.EXP;
                     fontData.PDLSubType = iPrintJobType;
 
                     // For a print job the name is the last '\' segment, so "C:\jobs\form.prn"
@@ -610,14 +610,14 @@ namespace FMUController
 
             if (PrintingFontType.Type == 4)
             {
-                fontData.PDLType = FontData.SupportedPDLType.Type1;
-                fontData.TTFSupportedConversion = FontData.eTTFSupportedConversion.VECTOR_TO_PCL;
+                fontData.PDLType = FontData.SupportedPDLType.PCLMacro;
+                fontData.TTFSupportedConversion = FontData.eTTFSupportedConversion.PCL;
             }
 
             if (PrintingFontType.Type == 3)
             {
-                fontData.PDLType = FontData.SupportedPDLType.PostScriptType42;
-                fontData.TTFSupportedConversion = FontData.eTTFSupportedConversion.VECTOR_TO_PS;
+                fontData.PDLType = FontData.SupportedPDLType.PS;
+                fontData.TTFSupportedConversion = FontData.eTTFSupportedConversion.PS;
                 int iSubType = PrintingFontType.Subtype;
                 // Strips the top-bit marker so 32769 maps like 1. PrepareForDownloading still
                 // tests the raw value to decide on PFB conversion.
@@ -629,16 +629,16 @@ namespace FMUController
                 {
                     case 0:
                     case 1:
-                        fontData.PDLSubType = FontData.SupportedPDLSubType.PS;
+                        fontData.PDLSubType = FontData.SupportedPDLSubType.PS_Type1;
                         break;
                     case 3:
-                        fontData.PDLSubType = FontData.SupportedPDLSubType.OTF_DIRECT;
+                        fontData.PDLSubType = FontData.SupportedPDLSubType.PS_Type3;
                         break;
                     case 42:
-                        fontData.PDLSubType = FontData.SupportedPDLSubType.TRUETYPE_COLLECTION;
+                        fontData.PDLSubType = FontData.SupportedPDLSubType.PS_Type42;
                         break;
                     default:
-                        fontData.PDLSubType = FontData.SupportedPDLSubType.UNKNOWN_SUBTYPE;
+                        fontData.PDLSubType = FontData.SupportedPDLSubType.PS_UnSupported;
                         bRet = false;//if font type is UNKNOWN_SUBTYPE,set this flag to false
                         break;
                 }
@@ -646,25 +646,25 @@ namespace FMUController
 
             if (PrintingFontType.Type == 2)
             {
-                fontData.PDLType = FontData.SupportedPDLType.PCLType;
-                fontData.TTFSupportedConversion = FontData.eTTFSupportedConversion.VECTOR_TO_PCL;
+                fontData.PDLType = FontData.SupportedPDLType.PCL;
+                fontData.TTFSupportedConversion = FontData.eTTFSupportedConversion.PCL;
 
                 switch (PrintingFontType.Subtype)
                 {
                     case 0:
-                        fontData.PDLSubType = FontData.SupportedPDLSubType.TRUETYPE;
+                        fontData.PDLSubType = FontData.SupportedPDLSubType.PCL_Bitmap;
                         break;
                     case 10:
-                        fontData.PDLSubType = FontData.SupportedPDLSubType.LBP;
+                        fontData.PDLSubType = FontData.SupportedPDLSubType.PCL_Format10;
                         break;
                     case 20:
-                        fontData.PDLSubType = FontData.SupportedPDLSubType.TRUETYPE2;
+                        fontData.PDLSubType = FontData.SupportedPDLSubType.PCL_Format20;
                         break;
                     case 15:
-                        fontData.PDLSubType = FontData.SupportedPDLSubType.PCL;
+                        fontData.PDLSubType = FontData.SupportedPDLSubType.PCL_TrueType;
                         break;
                     default:
-                        fontData.PDLSubType = FontData.SupportedPDLSubType.UNKNOWN_PCLSUBTYPE;
+                        fontData.PDLSubType = FontData.SupportedPDLSubType.PCL_UnSupported;
                         bRet = false;//if font type is unknown,set this flag to false
                         break;
                 }
@@ -672,12 +672,12 @@ namespace FMUController
 
             if (PrintingFontType.Type == 1)
             {
-                fontData.PDLType = FontData.SupportedPDLType.TRUETYPE_FONT;
-                fontData.TTFSupportedConversion = FontData.eTTFSupportedConversion.BOTH_PCL_PS;
+                fontData.PDLType = FontData.SupportedPDLType.TTF;
+                fontData.TTFSupportedConversion = FontData.eTTFSupportedConversion.PS | FontData.eTTFSupportedConversion.PCL;
                 // VendorCode 4 limits the file to PCL conversion.
                 if (PrintingFontType.VendorCode == 4)
                 {
-                    fontData.TTFSupportedConversion &= ~(FontData.eTTFSupportedConversion.VECTOR_TO_PS);
+                    fontData.TTFSupportedConversion &= ~(FontData.eTTFSupportedConversion.PS);
                 }
             }
 
@@ -686,7 +686,7 @@ namespace FMUController
 
             public FontUtility.eFontErrorCode SendFontToPrinter(PrinterData pPrinterData, FontData pFontData,
                 bool bExportToFile = false, string strExportFilePath = "",
-                FontData.SupportedPDLType FontTypeFlag = FontData.SupportedPDLType.Unknown)
+                FontData.SupportedPDLType FontTypeFlag = FontData.SupportedPDLType.Unknown_PDL)
             {
                 bool bPCLFontID;
                 bool bDiscPCLMacro;
@@ -831,7 +831,7 @@ namespace FMUController
             ConverterUtil.PrintingFontType FontType, bool bExportToFile, bool bPCLFontID, bool bIsNSeries, bool bDiscPCLMacro,
             PrinterData pPrinterData, FontData pFontData,
             ref string strPCLFilePath, ref string strPrnFilePath,
-            FontData.SupportedPDLType FontTypeFlag = FontData.SupportedPDLType.Unknown)
+            FontData.SupportedPDLType FontTypeFlag = FontData.SupportedPDLType.Unknown_PDL)
         {
             bool bIsMacro;
 
@@ -967,7 +967,7 @@ namespace FMUController
             {
                 // FontTypeFlag chooses the target for a TrueType file. The literal 2 returned on
                 // conversion failure equals INVALID_TTF_FILE.
-                if (FontTypeFlag == FontData.SupportedPDLType.PostScriptType42)
+                if (FontTypeFlag == FontData.SupportedPDLType.PS)
                 {
                     string outPFAFilePath = "";
                     if (!bExportToFile)
@@ -1006,7 +1006,7 @@ namespace FMUController
                     File.Delete(outPFAFilePath);
                     return 0;
                 }
-                else if (FontTypeFlag == FontData.SupportedPDLType.PCLType)
+                else if (FontTypeFlag == FontData.SupportedPDLType.PCL)
                 {
                     // On these models a direct TrueType job is tried first. Any result other than
                     // -1 means that job was written and conversion is skipped.
@@ -1079,7 +1079,7 @@ namespace FMUController
                     File.Delete(outPCLFilePath);
                     return ret;
                 }
-                else if (pFontData.TargetPDLType == FontData.SupportedPDLType.PDLSTRM)
+                else if (pFontData.TargetPDLType == FontData.SupportedPDLType.PSANDPCL)
                 {
                     //Generate PCL file
                     if (!bExportToFile)
@@ -1717,7 +1717,7 @@ namespace FMUController
                     };
 
                     fontList.Add(winFont);
-                    if (winFont.PersistenceType == FontData.SupportedPersistenceType.Resident)
+                    if (winFont.PersistenceType == FontData.SupportedPersistenceType.Permanent)
                     {
                         Logger.Log(pIPAddress + winFont.PDLType
                             + ":Font Name: " + winFont.FontName + " - Index: " + winFont.Index.ToString());
@@ -1738,7 +1738,7 @@ namespace FMUController
         /// </summary>
         public FontUtility.eFontErrorCode CheckForFontFileValid(PrinterData pPrinterData, FontData pFontData,
             bool bExportToFile = false, string strExportFilePath = "",
-            FontData.SupportedPDLType FontTypeFlag = FontData.SupportedPDLType.Unknown)
+            FontData.SupportedPDLType FontTypeFlag = FontData.SupportedPDLType.Unknown_PDL)
         {
             bool bPCLFontID;
             bool bDiscPCLMacro;

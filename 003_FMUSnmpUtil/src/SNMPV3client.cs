@@ -32,6 +32,16 @@ namespace FMUSnmpUtil
             m_oCallbackDelegate = oDelegate;
         }
 
+        public bool Initialize()
+        {
+            return false;
+        }
+
+        public bool Exit()
+        {
+            return false;
+        }
+
         /// <summary>
         /// Uses the standard agent port 161. IPAddress.Parse throws on a malformed address, before
         /// any field is set.
