@@ -84,8 +84,8 @@ namespace FMUSnmpUtil
             if (m_snmp != null && m_snmp.GetNext(ref simpleOID))
             {
                 // GetNext returns the first object after the Printer MIB root; the device counts
-                // as a printer only if the value it returns contains that root.
-                if (simpleOID.data.Contains("1.3.6.1.2.1.43"))
+                // as a printer only if that object's OID lies under the root.
+                if (simpleOID.oid.Contains("1.3.6.1.2.1.43"))
                 {
                     return true;
                 }
@@ -172,29 +172,28 @@ namespace FMUSnmpUtil
                     break;
                 }
 
-                // Checks whether the hrDeviceType entry's OID ends in ".5".
-                if (simpleOID.oid.Substring(simpleOID.oid.Length - 2, 2) == ".5")
+                // Checks whether the hrDeviceType entry's value ends in ".5" (hrDevicePrinter).
+                if (simpleOID.data.Substring(simpleOID.data.Length - 2, 2) == ".5")
                 {
                     // We have a printer
                     String hrOID = simpleOID.oid;
                     int m = hrOID.LastIndexOf('.') + 1;
                     //http://stackoverflow.com/questions/151051/get-number-from-string-in-c-sharp
 
-                    hrOID = string.Format("1.3.6.1.2.1.43.13.4.%s.9", hrOID[m]);
+                    hrOID = string.Format("1.3.6.1.2.1.43.13.4.{0}.9", hrOID[m]);
 
                     SimpleOID varSimpleOID = new SimpleOID();
                     varSimpleOID.oid = hrOID;
 
                     while (m_snmp != null && m_snmp.GetNext(ref varSimpleOID))
                     {
-                        if (varSimpleOID.oid.IndexOf("1.3.6.1.2.1.25.3.2.1.2") == -1)
+                        if (varSimpleOID.oid.IndexOf(hrOID) == -1)
                         {
                             break;
                         }
 
-                        // Int32.Parse on a dotted OID string throws FormatException rather than
-                        // returning false.
-                        if (Int32.Parse(varSimpleOID.oid) == 3 || Int32.Parse(varSimpleOID.oid) == 4)
+                        // prtMediaPathType 3 and 4 are the duplex paths.
+                        if (Int32.Parse(varSimpleOID.data) == 3 || Int32.Parse(varSimpleOID.data) == 4)
                         {
                             return true;
                         }

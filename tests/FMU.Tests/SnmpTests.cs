@@ -1,0 +1,71 @@
+using FMUSnmpUtil;
+using Lextm.SharpSnmpLib;
+using System.Collections.Generic;
+using Xunit;
+
+namespace FMU.Tests
+{
+    public class SnmpTests
+    {
+        private static SNMPV3Info FmuUser(string authPassword = "fmuauthpass")
+        {
+            SNMPV3Info info = new SNMPV3Info { UserName = "fmuuser", AuthPassword = authPassword, PrivacyPassword = "fmuprivpass" };
+            info.SetAuthenticationAndEncryption("MD5 / DES");
+            return info;
+        }
+
+        [Theory]
+        [InlineData(Printers.Full, "C7020-stand-in")]
+        [InlineData(Printers.V3Only, "C620-stand-in")]
+        public void ClientGetsListsWalksAndSets(string ip, string sysName)
+        {
+            ISNMPClient client = SNMPClient.GetSNMPClient(ip, FmuUser(), 2000, "private");
+            Assert.NotNull(client);
+
+            Assert.Equal(sysName, client.Get("1.3.6.1.2.1.1.5.0"));
+            Assert.Equal(new List<string> { sysName, "1.3.6.1.2.1.25.3.1.5" },
+                client.GetList(new List<string> { "1.3.6.1.2.1.1.5.0", "1.3.6.1.2.1.25.3.2.1.2.1" }));
+
+            SimpleOID next = new SimpleOID { oid = "1.3.6.1.2.1.25.2.3.1.2" };
+            Assert.True(client.GetNext(ref next));
+            Assert.Equal("1.3.6.1.2.1.25.2.3.1.2.1", next.oid);
+            Assert.True(client.GetNext(ref next));
+            Assert.Equal("1.3.6.1.2.1.25.2.3.1.2.2", next.oid);
+            Assert.Equal("1.3.6.1.2.1.25.2.1.4", next.data);
+
+            Assert.Equal(new[] { "1.3.6.1.2.1.25.2.1.2", "1.3.6.1.2.1.25.2.1.4" }, client.GetBulk("1.3.6.1.2.1.25.2.3.1.2").GetRange(0, 2));
+        }
+
+        [Fact]
+        public void SetWritesThePrinterObjects()
+        {
+            ISNMPClient client = SNMPClient.GetSNMPClient(Printers.Full, null, 2000, "private");
+
+            Assert.True(client.Set("1.3.6.1.4.1.253.8.53.5.2.1.3.1", "OI=test"));
+            Assert.Equal("OI=test", client.Get("1.3.6.1.4.1.253.8.53.5.2.1.3.1"));
+            Assert.True(client.Set(new List<Variable> { new Variable(new ObjectIdentifier("1.3.6.1.4.1.253.8.53.5.2.1.2.1"), new Integer32(7)) }));
+            Assert.Equal("7", client.Get("1.3.6.1.4.1.253.8.53.5.2.1.2.1"));
+            // The read community may not write.
+            Assert.False(SNMPClient.GetSNMPClient(Printers.Full, null, 2000, "public").Set("1.3.6.1.4.1.253.8.53.5.2.1.3.1", "x"));
+        }
+
+        [Fact]
+        public void WrongOrMissingCredentialsGiveNoClient()
+        {
+            Assert.Null(SNMPClient.GetSNMPClient(Printers.V3Only, FmuUser("wrongpassword"), 2000));
+            Assert.Null(SNMPClient.GetSNMPClient(Printers.V3Only, null, 2000));
+            Assert.Null(SNMPClient.GetSNMPClient("10.77.0.9", FmuUser(), 2000));
+        }
+
+        [Fact]
+        public void PrintingDeviceAnswersFromThePrinterMib()
+        {
+            PrintingDevice duplex = new PrintingDevice(Printers.Full, null, 2000);
+            PrintingDevice simplex = new PrintingDevice(Printers.LowEnd, null, 2000);
+
+            Assert.True(duplex.IsPrinter());
+            Assert.True(duplex.CanDuplex(""));
+            Assert.False(simplex.CanDuplex(""));
+        }
+    }
+}
