@@ -306,11 +306,25 @@ namespace Lextm.SharpSnmpLib.Messaging
                     while (true)
                     {
                         long remaining = (long)(deadline - DateTime.UtcNow).TotalMilliseconds;
-                        if (remaining <= 0 || !socket.Poll((int)Math.Min(remaining * 1000, int.MaxValue), SelectMode.SelectRead))
+                        int count = 0;
+                        if (remaining > 0)
+                        {
+                            // A blocking receive, so an error the network reports (port or host
+                            // unreachable) ends the wait at once.
+                            socket.ReceiveTimeout = (int)Math.Max(1, remaining);
+                            try
+                            {
+                                count = socket.Receive(buffer);
+                            }
+                            catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut || e.SocketErrorCode == SocketError.WouldBlock)
+                            {
+                                remaining = 0;
+                            }
+                        }
+                        if (remaining <= 0)
                         {
                             throw new TimeoutException(string.Format("no answer from {0} within {1} ms", receiver, timeout));
                         }
-                        int count = socket.Receive(buffer);
                         ResponseMessage answer;
                         try
                         {
