@@ -34,8 +34,8 @@ namespace FMUController
                     {
                         stream.Write(data, 0, data.Length);
                         stream.Flush();
+                        client.Client.Shutdown(SocketShutdown.Send);
                     }
-                    client.Client.Shutdown(SocketShutdown.Both);
                 }
                 return data.Length;
             }

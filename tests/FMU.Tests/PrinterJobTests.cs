@@ -151,8 +151,14 @@ namespace FMU.Tests
         public void SavedListRefusesDuplicatesAndRemovesByIndex()
         {
             FMURoot root = Printers.Root();
+            int saved = root.GetPrinterList().FindIndex(p => p.IPAddress == Printers.Full);
+            if (saved >= 0)
+            {
+                root.RemovePrinter(saved, Printers.Full);
+            }
             PrinterData printer = null;
             Assert.True(root.AddPrinter(Printers.Full, ref printer));
+            Assert.Equal(PrinterData.UserSavedState.Click, printer.SavedState);
             int before = root.GetPrinterList().Count;
 
             Assert.True(root.AddPrinter(printer));
@@ -192,6 +198,8 @@ namespace FMU.Tests
 
             Assert.NotNull(root.GetPrinterList().GetPrinterData(Printers.Full));
             Assert.Null(root.GetPrinterList().GetPrinterData("10.77.0.9"));
+            // Later tests start without the printer that no longer answers.
+            store.Write(root.GetPrinterList());
         }
     }
 }

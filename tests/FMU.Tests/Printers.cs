@@ -29,7 +29,7 @@ namespace FMU.Tests
         {
             for (int i = 0; i < 50 && Jobs(ip).Length < seen + expected; i++) Thread.Sleep(100);
             Thread.Sleep(200);
-            return Jobs(ip).Skip(seen).Select(File.ReadAllText).ToArray();
+            return Jobs(ip).Skip(seen).Select(f => File.ReadAllText(f, System.Text.Encoding.GetEncoding("iso-8859-1"))).ToArray();
         }
 
         public static FMURoot Root()
