@@ -129,8 +129,6 @@ namespace Lextm.SharpSnmpLib
             _raw = raw ?? new byte[0];
         }
 
-        public static OctetString Empty => new OctetString(new byte[0]);
-
         public SnmpType TypeCode => SnmpType.OctetString;
         public byte[] GetRaw() => (byte[])_raw.Clone();
         public byte[] ToBytes() => Ber.Tlv(0x04, _raw);
