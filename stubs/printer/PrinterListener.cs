@@ -38,20 +38,25 @@ namespace PrinterStandIn
             var lpr = new TcpListener(IPAddress.Any, 515);
             raw.Start();
             lpr.Start();
-            new Thread(() => Serve(lpr, ServeLpr)) { IsBackground = true }.Start();
+            new Thread(() => Serve(lpr, (client, number) => ServeLpr(client))) { IsBackground = true }.Start();
             Serve(raw, ServeRaw);
         }
 
-        private static void Serve(TcpListener listener, Action<TcpClient> handler)
+        /// <summary>
+        /// Each connection gets the next job number as it is accepted, so jobs keep the order
+        /// they arrived in.
+        /// </summary>
+        private static void Serve(TcpListener listener, Action<TcpClient, int> handler)
         {
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
+                int number = NextJob();
                 new Thread(() =>
                 {
                     try
                     {
-                        using (client) handler(client);
+                        using (client) handler(client, number);
                     }
                     catch (Exception e)
                     {
@@ -61,9 +66,11 @@ namespace PrinterStandIn
             }
         }
 
-        private static string Spool(string kind, byte[] data)
+        private static int NextJob() => Interlocked.Increment(ref _jobNumber);
+
+        private static string Spool(int number, string kind, byte[] data)
         {
-            string path = Path.Combine(_state, "spool", string.Format("{0:D3}-{1}", Interlocked.Increment(ref _jobNumber), kind));
+            string path = Path.Combine(_state, "spool", string.Format("{0:D3}-{1}", number, kind));
             File.WriteAllBytes(path, data);
             return path;
         }
@@ -71,7 +78,7 @@ namespace PrinterStandIn
         /// <summary>
         /// A raw job ends when the sender closes or stops sending for a second.
         /// </summary>
-        private static void ServeRaw(TcpClient client)
+        private static void ServeRaw(TcpClient client, int number)
         {
             NetworkStream stream = client.GetStream();
             client.ReceiveTimeout = 1000;
@@ -92,7 +99,7 @@ namespace PrinterStandIn
                 job.Write(buffer, 0, n);
             }
             byte[] data = job.ToArray();
-            Spool("9100", data);
+            Spool(number, "9100", data);
             string answer = Interpret(data);
             if (answer.Length > 0)
             {
@@ -169,7 +176,7 @@ namespace PrinterStandIn
                     stream.WriteByte(1);
                     return;
                 }
-                Spool("lpr-" + queue + "-" + parts[1].Trim(), content.Take(length).ToArray());
+                Spool(NextJob(), "lpr-" + queue + "-" + parts[1].Trim(), content.Take(length).ToArray());
                 stream.WriteByte(0);
             }
         }
