@@ -219,6 +219,13 @@ static int open_truetype(const char *ttf, unsigned char **data, long *size, FT_L
     return CNVT_SUCCESS;
 }
 
+static void close_truetype(unsigned char *data, FT_Library library, FT_Face face)
+{
+    FT_Done_Face(face);
+    FT_Done_FreeType(library);
+    free(data);
+}
+
 /* A Type 42 font program whose sfnts array holds the TrueType file. */
 int TtfToPFA(const char *ttf, const char *pfa)
 {
@@ -252,9 +259,7 @@ int TtfToPFA(const char *ttf, const char *pfa)
         if (fclose(out) != 0)
             result = CNVT_FILE_CANTWRITE;
     }
-    FT_Done_Face(face);
-    FT_Done_FreeType(library);
-    free(data);
+    close_truetype(data, library, face);
     return result;
 }
 
@@ -315,9 +320,7 @@ int TtfToPCL(const char *ttf, const char *pcl, int format16)
         if (fclose(out) != 0)
             result = CNVT_FILE_CANTWRITE;
     }
-    FT_Done_Face(face);
-    FT_Done_FreeType(library);
-    free(data);
+    close_truetype(data, library, face);
     return result;
 }
 

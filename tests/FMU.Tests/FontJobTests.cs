@@ -227,8 +227,7 @@ namespace FMU.Tests
         public void AddToTheV3PrinterGoesOverLpr()
         {
             FMURoot root = Printers.Root();
-            SNMPV3Info info = new SNMPV3Info { UserName = "fmuuser", AuthPassword = "fmuauthpass", PrivacyPassword = "fmuprivpass" };
-            root.UpdateSNMPV3Info(info);
+            root.UpdateSNMPV3Info(Printers.FmuUser());
             PrinterData printer = Printers.Saved(root, Printers.V3Only);
             string pfa = Pfa(Fonts.Folder());
             int seen = Printers.Jobs(Printers.V3Only).Length;

@@ -16,13 +16,6 @@ namespace FMU.Tests
     {
         private const string rkRoot = @"HKEY_CURRENT_USER\Software\Obrefen\Obrefen Font Management Utility";
 
-        private static SNMPV3Info FmuUser()
-        {
-            SNMPV3Info info = new SNMPV3Info { UserName = "fmuuser", AuthPassword = "fmuauthpass", PrivacyPassword = "fmuprivpass" };
-            info.SetAuthenticationAndEncryption("MD5 / DES");
-            return info;
-        }
-
         /// <summary>
         /// Runs a search and gives the printers it reported, once it has completed.
         /// </summary>
@@ -57,7 +50,7 @@ namespace FMU.Tests
         public void BroadcastDiscoveryWithV3CredentialsFindsTheV3Printer()
         {
             FMURoot root = Printers.Root();
-            root.UpdateSNMPV3Info(FmuUser());
+            root.UpdateSNMPV3Info(Printers.FmuUser());
 
             PrinterData[] found = Discover(root, () => root.DiscoverDevice(true));
 
@@ -115,7 +108,7 @@ namespace FMU.Tests
         public void V3CredentialsFromUpdateOrFromTheRegistryReachTheV3Printer()
         {
             FMURoot root = Printers.Root();
-            SNMPV3Info info = FmuUser();
+            SNMPV3Info info = Printers.FmuUser();
             root.UpdateSNMPV3Info(info);
             PrinterData printer = null;
             Assert.True(root.AddPrinter(Printers.V3Only, ref printer));

@@ -32,6 +32,16 @@ namespace FMU.Tests
             return Jobs(ip).Skip(seen).Select(f => File.ReadAllText(f, System.Text.Encoding.GetEncoding("iso-8859-1"))).ToArray();
         }
 
+        /// <summary>
+        /// The SNMPv3 user of 10.77.0.13 (MD5 / DES, authPriv).
+        /// </summary>
+        public static FMUSnmpUtil.SNMPV3Info FmuUser(string authPassword = "fmuauthpass")
+        {
+            var info = new FMUSnmpUtil.SNMPV3Info { UserName = "fmuuser", AuthPassword = authPassword, PrivacyPassword = "fmuprivpass" };
+            info.SetAuthenticationAndEncryption("MD5 / DES");
+            return info;
+        }
+
         public static FMURoot Root()
         {
             FMURoot root = new FMURoot();

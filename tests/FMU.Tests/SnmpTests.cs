@@ -7,19 +7,12 @@ namespace FMU.Tests
 {
     public class SnmpTests
     {
-        private static SNMPV3Info FmuUser(string authPassword = "fmuauthpass")
-        {
-            SNMPV3Info info = new SNMPV3Info { UserName = "fmuuser", AuthPassword = authPassword, PrivacyPassword = "fmuprivpass" };
-            info.SetAuthenticationAndEncryption("MD5 / DES");
-            return info;
-        }
-
         [Theory]
         [InlineData(Printers.Full, "C7020-stand-in")]
         [InlineData(Printers.V3Only, "C620-stand-in")]
         public void ClientGetsListsWalksAndSets(string ip, string sysName)
         {
-            ISNMPClient client = SNMPClient.GetSNMPClient(ip, FmuUser(), 2000, "private");
+            ISNMPClient client = SNMPClient.GetSNMPClient(ip, Printers.FmuUser(), 2000, "private");
             Assert.NotNull(client);
 
             Assert.Equal(sysName, client.Get("1.3.6.1.2.1.1.5.0"));
@@ -52,9 +45,9 @@ namespace FMU.Tests
         [Fact]
         public void WrongOrMissingCredentialsGiveNoClient()
         {
-            Assert.Null(SNMPClient.GetSNMPClient(Printers.V3Only, FmuUser("wrongpassword"), 2000));
+            Assert.Null(SNMPClient.GetSNMPClient(Printers.V3Only, Printers.FmuUser("wrongpassword"), 2000));
             Assert.Null(SNMPClient.GetSNMPClient(Printers.V3Only, null, 2000));
-            Assert.Null(SNMPClient.GetSNMPClient("10.77.0.9", FmuUser(), 2000));
+            Assert.Null(SNMPClient.GetSNMPClient("10.77.0.9", Printers.FmuUser(), 2000));
         }
 
         [Fact]
