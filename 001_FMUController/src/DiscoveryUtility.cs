@@ -152,9 +152,9 @@ namespace FMUController
         /// <summary>
         /// While a search is running, the existing DeviceDiscovery is kept and initialized again.
         /// Only a new search builds one, so credentials set through SetSNMPv3Credentials apply from
-        /// the next new search. Without AutoExtendNetworkSearch no thread is started here.
-        /// IsDiscoveringPrinters is set either way and is cleared by the COMPLETE callback or by
-        /// StopPrinterDiscovery.
+        /// the next new search. The broadcast search runs on its own thread, whatever
+        /// AutoExtendNetworkSearch is. IsDiscoveringPrinters is cleared by the COMPLETE callback or
+        /// by StopPrinterDiscovery.
         /// </summary>
         public void DiscoverPrinters()
         {
@@ -166,15 +166,12 @@ namespace FMUController
             }
 
             this._deviceDiscovery.Initialize(this.DiscoveryCallback);
-            if (this.AutoExtendNetworkSearch)
+            this._discoveryThread = new Thread(() =>
             {
-                this._discoveryThread = new Thread(() =>
-                {
-                    this._deviceDiscovery.StartDiscovery();
-                }
-                    );
-                this._discoveryThread.Start();
+                this._deviceDiscovery.StartDiscovery();
             }
+                );
+            this._discoveryThread.Start();
 
             this.IsDiscoveringPrinters = true;
         }
@@ -319,12 +316,12 @@ namespace FMUController
         }
 
         /// <summary>
-        /// The discovery thread is aborted and joined only when AutoExtendNetworkSearch is set.
+        /// The search thread, broadcast or subnet, is aborted and joined whenever one was started.
         /// IsDiscoveringPrinters is cleared in every case.
         /// </summary>
         public void StopPrinterDiscovery()
         {
-            if (true == this.AutoExtendNetworkSearch)
+            if (this._discoveryThread != null)
             {
                 if (this._isAdavancedSearch)
                 {

@@ -35,7 +35,8 @@ namespace FMU.Tests
         {
             FMURoot root = Printers.Root();
 
-            PrinterData[] found = Discover(root, () => root.DiscoverDevice(true));
+            // false is the setting Initialize gives; the broadcast search runs all the same.
+            PrinterData[] found = Discover(root, () => root.DiscoverDevice(false));
 
             Assert.Equal(new[] { Printers.Full, Printers.LowEnd }, found.Select(p => p.IPAddress).OrderBy(ip => ip));
             PrinterData full = found.Single(p => p.IPAddress == Printers.Full);
@@ -69,12 +70,12 @@ namespace FMU.Tests
         }
 
         [Fact]
-        public void StopEndsTheBroadcastSearch()
+        public void StopEndsTheSubnetSearch()
         {
             FMURoot root = Printers.Root();
             var complete = new ManualResetEventSlim();
             root.PrinterDiscoveryComplete += (s, e) => complete.Set();
-            root.DiscoverDevice(true);
+            root.DiscoverDevice("255.255.255.240", "10.77.0.1");
             Thread.Sleep(1000);
 
             Stopwatch stop = Stopwatch.StartNew();
