@@ -691,8 +691,8 @@ namespace FMUController
                 bool bPCLFontID;
                 bool bDiscPCLMacro;
                 bool bIsNSeries;
-                // This local shadows the destination field, so LPR always receives 0.
-                int destination = 0;
+                // Each send starts from disk; PrepareForDownloading picks flash where it applies.
+                destination = 0;
                 if (pPrinterData.PCLFontID == 1)
                 {
                     bPCLFontID = true;
@@ -838,11 +838,10 @@ namespace FMUController
             int ret = 0;
 
             bool APPEND_FLAG = false;
-            // In this class the destination field is only ever assigned 0, so disk headers are
-            // always used.
+            // A printer whose profile allows flash when it has no HDD gets the flash headers.
             if (pPrinterData.SupportFlashIfNoHDD == 1 && !pPrinterData.HDDSupport && pPrinterData.FlashSupport)
             {
-                destination = 0;
+                destination = 1;
             }
             // An overlay becomes a macro named after its font ID. The converter output in
             // tmpMacroFile.tmp is deleted unused. The file is then cut at its last '@', removing
