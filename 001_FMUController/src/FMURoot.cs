@@ -314,9 +314,7 @@ namespace FMUController
             {
                 FontUtility.eFontErrorCode bPCL6Status = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PS);
                 FontUtility.eFontErrorCode bPCL5Status = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PCL);
-                // The two results are combined with a bitwise AND, so the outcome depends on the
-                // numeric values of eFontErrorCode.
-                eStatus = bPCL6Status & bPCL5Status;
+                eStatus = bPCL6Status | bPCL5Status;
             }
             //PCL6
             else if (oFont.TargetPDLType == FontData.SupportedPDLType.PS)
