@@ -147,9 +147,7 @@ namespace FMUDataModel
                 if (EditFontBtn != value)
                 {
                     EditFontBtn = value;
-                    // Listeners receive the name "EditFontbutton", not "EditFont", so bindings
-                    // depend on this string.
-                    OnPropertyChanged("EditFontbutton");
+                    OnPropertyChanged("EditFont");
                 }
             }
         }
