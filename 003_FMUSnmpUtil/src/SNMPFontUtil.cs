@@ -139,7 +139,7 @@ namespace FMUSnmpUtil
         /// <returns>0 for pass or others for error code</returns>
         private int GetMemoryIndices(ref FontInMem MemIndices, int FlashIndex, string ipAddr, string sCommunityNameOverride)
         {
-            MemIndices.HDDIndexCount = 0;
+            MemIndices.HDDIndexCount = -1;
             int MIndex;
             const string sTypeTokenSD = "1.3.6.1.2.1.25.2.3.1.2";
             SimpleOID oid = new SimpleOID();
@@ -163,10 +163,9 @@ namespace FMUSnmpUtil
                 {
                     MemIndices.MemType[2] = MIndex;
                     MemIndices.HDDIndexCount++;
-                    // HDDIndexCount is incremented before the store, so slot 0 of HDDIndexArr is
-                    // never written by this loop and the first RAM or cache index lands in slot 1.
-                    // The search in FillFontList runs k from 0 to HDDIndexCount inclusive to match
-                    // this layout.
+                    // HDDIndexCount starts at -1 and is incremented before the store, so the first
+                    // RAM or cache index lands in slot 0. The search in FillFontList runs k from 0
+                    // to HDDIndexCount inclusive, and not at all while it is -1.
                     MemIndices.HDDIndexArr[MemIndices.HDDIndexCount] = MIndex;
                 }
                 else if (string.Equals(data, FLASH_MEMORY, StringComparison.OrdinalIgnoreCase))
@@ -186,16 +185,11 @@ namespace FMUSnmpUtil
                     MemIndices.MemType[0] = MIndex;
                 }
 
-                // This runs on every row of the walk, so a FlashIndex above zero always replaces
-                // any flash index found on the printer, and a FlashIndex of zero or less always
-                // sets MemType[4] back to -1, even after a FLASH_MEMORY row matched.
+                // A FlashIndex above zero replaces any flash index found on the printer; otherwise
+                // the FLASH_MEMORY row found by the walk is kept.
                 if (FlashIndex > 0)
                 {
                     MemIndices.MemType[4] = FlashIndex;
-                }
-                else
-                {
-                    MemIndices.MemType[4] = -1;
                 }
             } // while enumeration for storage device..
             return 0;
@@ -389,8 +383,7 @@ namespace FMUSnmpUtil
                         }
 
                         // This is a fallback for any RAM or cache device recorded by
-                        // GetMemoryIndices. Slot 0 of HDDIndexArr is also checked here, and it
-                        // holds whatever FontInMem was constructed with.
+                        // GetMemoryIndices in slots 0 to HDDIndexCount of HDDIndexArr.
                         if (FontList.List[i].StorageType == -2 && MemIndices.HDDIndexCount != -1)
                         {
                             for (int k = 0; k <= MemIndices.HDDIndexCount; k++)

@@ -47,7 +47,7 @@ namespace FMU.Tests
             FontListData fonts = root.GetFontList(Printers.Full);
 
             Assert.True(fonts.IsFontsLoaded);
-            Assert.Equal(new[] { "Courier", "CG Times", "FMU-Sans" }, fonts.Select(f => f.FontName));
+            Assert.Equal(new[] { "Courier", "CG Times", "FMU-Sans", "FMU-Serif" }, fonts.Select(f => f.FontName));
             FontData times = fonts[1];
             Assert.Equal(2, times.Index);
             Assert.Equal(102, times.FontID);
@@ -55,6 +55,7 @@ namespace FMU.Tests
             Assert.Equal(FontData.SupportedPersistenceType.Permanent, times.PersistenceType);
             Assert.Equal(FontData.SupportedStorageType.HDD, fonts[2].StorageType);
             Assert.Equal(FontData.SupportedPersistenceType.Downloaded, fonts[2].PersistenceType);
+            Assert.Equal(FontData.SupportedStorageType.FLASH, fonts[3].StorageType);
             Assert.Same(fonts, root.GetFontList(Printers.Full));
             Assert.Same(fonts, root.GetPrinterList().GetPrinterData(Printers.Full).FontList);
             Assert.NotSame(fonts, root.GetFontList(Printers.Full, true));
@@ -256,6 +257,30 @@ namespace FMU.Tests
             Assert.Equal(FontUtility.eFontErrorCode.eSuccess, root.ExportFontListToFile(printer, Font(root, Pfa(folder)), export));
             Assert.Contains("(Nimbus Sans)download_font", File.ReadAllText(export));
             Assert.Equal(seen, Printers.Jobs(Printers.Full).Length);
+        }
+
+        [Fact]
+        public void ExportForAPrinterWithFlashAndNoDiskWritesFlashHeadersThenDiskHeadersAgain()
+        {
+            FMURoot root = Printers.Root();
+            PrinterData flashOnly = null;
+            Assert.True(root.AddPrinter(Printers.LowEnd, ref flashOnly));
+            Assert.True(flashOnly.FlashSupport && !flashOnly.HDDSupport);
+            flashOnly.SupportFlashIfNoHDD = 1;
+            string folder = Fonts.Folder();
+            string pfa = Pfa(folder);
+
+            string ps = Path.Combine(folder, "ps.exp");
+            Assert.Equal(FontUtility.eFontErrorCode.eSuccess, root.ExportFontListToFile(flashOnly, Font(root, pfa), ps));
+            Assert.Contains("/DISK(%cartridge %fonts/) def", File.ReadAllText(ps));
+            string pcl = Path.Combine(folder, "pcl.exp");
+            FontData ttf = Font(root, Fonts.Copy(Fonts.TrueType, folder));
+            Assert.Equal(FontUtility.eFontErrorCode.eSuccess, root.ExportFontListToFile(flashOnly, ttf, pcl, FontData.SupportedPDLType.PCL));
+            Assert.Contains("NAME=\"1:\\pcl\\fonts\\DejaVu Sans\"", File.ReadAllText(pcl));
+
+            string disk = Path.Combine(folder, "disk.exp");
+            Assert.Equal(FontUtility.eFontErrorCode.eSuccess, root.ExportFontListToFile(Printers.Saved(root, Printers.Full), Font(root, pfa), disk));
+            Assert.Contains("/DISK (%disk %fonts/) def", File.ReadAllText(disk));
         }
     }
 }
