@@ -136,12 +136,14 @@ namespace FMUController
 
 			string scriptPath = Path.Combine(Directory.GetCurrentDirectory(), "Scripts", strScriptPath);
 
-			BarcodeHelper.ProcessBarcodePrint(pPrinterData, scriptPath, 0);
+			bool retValue = BarcodeHelper.ProcessBarcodePrint(pPrinterData, scriptPath, 0);
 
+			if (retValue)
+			{
+				_barCodeData.RemoveDevice(strDevicePrinterPort);
+			}
 
-			_barCodeData.RemoveDevice(strDevicePrinterPort);
-
-			return true;
+			return retValue;
 		}
 
 		public bool TestPrint(PrinterData pPrinterData)
@@ -153,9 +155,7 @@ namespace FMUController
 			}
 
 			string scriptPath = Path.Combine(Directory.GetCurrentDirectory(), "Scripts", "TestIBU.prn");
-			BarcodeHelper.ProcessBarcodePrint(pPrinterData, scriptPath, 0);
-
-			return true;
+			return BarcodeHelper.ProcessBarcodePrint(pPrinterData, scriptPath, 0);
 		}
 
 		#endregion

@@ -23,6 +23,9 @@ namespace FMUController
         public DiscoveryUtility()
         {
             AutoExtendNetworkSearch = false;
+            _dictPrinterProfileData = new PrinterProfileDictionary();
+            _listPrinterData = new PrinterListData();
+            _deviceDiscovery = new DeviceDiscovery(_snmpV3Info);
         }
 
         public DiscoveryUtility(SNMPV3Info snmpV3Info, bool AutoExtendSearch)

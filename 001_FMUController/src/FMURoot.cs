@@ -35,7 +35,7 @@ namespace FMUController
             // _appConfig.IsLogEnabled.
             this.ComposeObjects();
             this.InitializeLogger();
-            // Returns true even when a step in the try throws; the exception is only logged.
+            // Returns false when a step in the try throws; the exception is logged.
             bool bInitializedStatus = true;
             // Set the current directory to location of the module, so that we can load strings.
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
@@ -73,6 +73,7 @@ namespace FMUController
             catch (Exception objExc)
             {
                 Logger.Log(objExc);
+                bInitializedStatus = false;
             }
             return bInitializedStatus;
         }
@@ -275,7 +276,9 @@ namespace FMUController
             // Test print will be fired only when Install/Test Print is chosen
             if (eOperation == FMUDataModel.EnumCollection.BarcodeOperation.TEST_PRINT || bPrint == true)
             {
-                bStatus = this._barcodeUtility.TestPrint(pPrinter);
+                // After an install or delete, both steps must succeed.
+                bool bPrintStatus = this._barcodeUtility.TestPrint(pPrinter);
+                bStatus = (eOperation == FMUDataModel.EnumCollection.BarcodeOperation.TEST_PRINT) ? bPrintStatus : (bStatus && bPrintStatus);
             }
 
             return bStatus;

@@ -1,4 +1,5 @@
 using FMUDataModel;
+using System;
 using System.IO;
 
 namespace FMUController
@@ -51,7 +52,7 @@ namespace FMUController
 		public static bool HasExtension(string filePath, string extension)
 		{
 			bool status = false;
-			if (Path.GetExtension(filePath).Contains(extension))
+			if (string.Equals(Path.GetExtension(filePath), extension, StringComparison.OrdinalIgnoreCase))
 			{
 				status = true;
 			}

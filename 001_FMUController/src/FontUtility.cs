@@ -844,26 +844,30 @@ namespace FMUController
                 destination = 1;
             }
             // An overlay becomes a macro named after its font ID. The converter output in
-            // tmpMacroFile.tmp is deleted unused. The file is then cut at its last '@', removing
-            // that character and the 7 after it: with '@' at index 100, characters 100 to 107 are
-            // dropped. A file with no '@' makes Substring throw. The trimmed temp file then falls
-            // into the type 4 branch.
+            // tmpMacroFile.tmp is deleted unused. The file's bytes are then cut at its last '@',
+            // removing that character and the 7 after it (or up to the end): with '@' at index
+            // 100, bytes 100 to 107 are dropped. A file with no '@' is kept whole. The trimmed
+            // temp file then falls into the type 4 branch.
             if (FontType.Type == 5)
             {
                 szFontName = pFontData.FontID.ToString();
                 string pclToPsFilePath = Path.GetTempPath() + "tmpMacroFile.tmp";
                 _converterUtil.ConvertPrnToMacro(szFileName, pclToPsFilePath, pFontData.FontID, pPrinterData.ModelName);//just to deal file
-                string file;
-                file = File.ReadAllText(szFileName);
+                byte[] file;
+                file = File.ReadAllBytes(szFileName);
 
                 //delete useless character @
                 string tempfilePath = Path.GetTempPath() + "tmpFile.tmp";
-                int index = file.LastIndexOf('@');
-                string firstpart = file.Substring(0, index);
-                string secondpart = file.Substring(index + 8);
+                int index = Array.LastIndexOf(file, (byte)'@');
+                if (index < 0)
+                {
+                    index = file.Length;
+                }
+                IEnumerable<byte> firstpart = file.Take(index);
+                IEnumerable<byte> secondpart = file.Skip(index + 8);
 
                 //do not write usedless
-                File.WriteAllText(tempfilePath, firstpart + secondpart);
+                File.WriteAllBytes(tempfilePath, firstpart.Concat(secondpart).ToArray());
 
                 //change filePath to be displayed 
                 szFileName = tempfilePath;
@@ -1080,11 +1084,14 @@ namespace FMUController
                 }
                 else if (pFontData.TargetPDLType == FontData.SupportedPDLType.PSANDPCL)
                 {
+                    // Both halves are appended to one file, PCL first: a download starts it empty
+                    // and names it once, so it is sent once.
                     //Generate PCL file
                     if (!bExportToFile)
                     {
                         string tempFile = Path.GetTempPath() + "tmpPrintFile.tmp";
                         strPCLFilePath = tempFile;
+                        File.Delete(tempFile);
                     }
 
                     string outPCLFilePath = Path.GetTempPath() + "tmpPcl.tmp";
@@ -1141,7 +1148,7 @@ namespace FMUController
 
                     if (ret == 0)
                     {
-                        SendPSFontsToFILE(psFilePath, szFontName, bExportToFile, destination, bIsNSeries, ref strPrnFilePath);
+                        SendPSFontsToFILE(psFilePath, szFontName, bExportToFile, destination, bIsNSeries, ref strPCLFilePath);
                     }
 
                     return ret;
@@ -1563,7 +1570,8 @@ namespace FMUController
             string PJL_end = "";
             string second_string = "";
 
-            if (!File.Exists(filename))
+            // With no font file listed there is nothing to download directly.
+            if (!File.Exists(filename) || array.Length == 0)
                 return (-1);
 
             if (!first_part.Contains(array[i]))
@@ -1591,7 +1599,7 @@ namespace FMUController
                         count++;
                     }
                     int start_point = temp_string.IndexOf("ANMD");
-                    while (start_point > -1)
+                    if (start_point > -1)
                     {
                         PJL_end = temp_string.Substring(start_point);
                     }
@@ -1605,7 +1613,7 @@ namespace FMUController
                         return (-1);
                     }
                     int start_point = array[i].IndexOf("ANMD");
-                    while (start_point > -1)
+                    if (start_point > -1)
                     {
                         PJL_end = array[i].Substring(start_point);
                     }
@@ -1621,7 +1629,7 @@ namespace FMUController
                 }
 
                 int start_point = array[0].IndexOf("ANMD");
-                while (start_point > -1)
+                if (start_point > -1)
                 {
                     PJL_end = array[0].Substring(start_point);
                 }

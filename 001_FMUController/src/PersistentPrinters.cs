@@ -74,8 +74,7 @@ namespace FMUController
 		/// </summary>
 		public bool RemovePrinter(ref PrinterData printer)
 		{
-			_printerListData.Remove(printer);
-			return true;
+			return _printerListData.Remove(printer);
 		}
 
 		public void UpdateFontListData(string pIPAddress, FontListData pFontList)
@@ -121,6 +120,7 @@ namespace FMUController
 		{
 			// we properly update all into file
 			_persistent.Write(_printerListData);
+			GC.SuppressFinalize(this);
 		}
 
 		#endregion
