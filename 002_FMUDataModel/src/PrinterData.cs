@@ -13,9 +13,9 @@ namespace FMUDataModel
             // New printers start in the Click state, so PrinterStatus reads Click until it is set.
             SavedState = UserSavedState.Click;
             FontList = new FontListData();
-            // Builds the default picture path from the executing assembly's CodeBase directory
-            // plus the PrinterMimic subfolder.
-            MimicPath = System.IO.Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase) + "\\PrinterMimic\\Mimic_XX_Obrefen_48x48.png");
+            // Builds the default picture path from the local path of the executing assembly's
+            // CodeBase directory plus the PrinterMimic subfolder.
+            MimicPath = System.IO.Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath) + "\\PrinterMimic\\Mimic_XX_Obrefen_48x48.png");
         }
         public string IPAddress { get; set; }
         public string ModelName { get; set; }
