@@ -89,6 +89,12 @@ namespace FMUSnmpUtil
                 filterUsable = false;
             }
 
+            // A search stopped earlier leaves its token cancelled; a new search gets a new one.
+            if (ExtendSearchCancellationTokenSource.IsCancellationRequested)
+            {
+                ExtendSearchCancellationTokenSource = new CancellationTokenSource();
+            }
+
             // The gateway address decides which subnet is scanned, together with the given mask.
             m_Helper = new Helper();
 
@@ -118,13 +124,20 @@ namespace FMUSnmpUtil
                 if (ipAddrList != null)
                 {
                     // Blocks the calling thread until every probe in the batch completes; a
-                    // cancelled probe faults the batch, and Wait rethrows it as an
-                    // AggregateException.
-                    ExploreIPAddressAsync(ipAddrList).Wait();
+                    // cancelled probe faults the batch, Wait rethrows it as an AggregateException,
+                    // and the search ends there.
+                    try
+                    {
+                        ExploreIPAddressAsync(ipAddrList).Wait();
+                    }
+                    catch (AggregateException)
+                    {
+                        break;
+                    }
                 }
             }
 
-            // Completion is reported only after every batch has returned.
+            // Completion is reported after every batch has returned, or the search was stopped.
             m_oDeviceDiscoveryCallbackDelegate(DiscoveryCallbackType.DISCOVERY_COMPLETE, null);
         }
 

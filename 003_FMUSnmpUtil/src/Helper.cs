@@ -82,9 +82,9 @@ namespace FMUSnmpUtil
             }
             else
             {
-                // Prefix 24 gives ~(0xFFFFFFFF >> 24) = 0xFFFFFF00. C# masks a uint shift count to
-                // five bits, so prefix 32 shifts by 0 and yields mask 0, not 0xFFFFFFFF.
-                netmask = ~(UInt32.MaxValue >> Convert.ToInt32(mask));
+                // The low 32 bits of 0xFFFFFFFF00000000 shifted by the prefix: prefix 24 gives
+                // 0xFFFFFF00, prefix 32 gives 0xFFFFFFFF and prefix 0 gives 0.
+                netmask = (uint)(0xFFFFFFFF00000000UL >> Convert.ToInt32(mask));
             }
 
             uint network = GetIPAddressAsUInt(ipv4) & netmask;

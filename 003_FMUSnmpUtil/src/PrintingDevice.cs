@@ -66,9 +66,8 @@ namespace FMUSnmpUtil
 
         public bool IsObrefenDevice(String sSysObjectId)
         {
-            // Plain substring match on the enterprise prefix, so any sysObjectID containing this
-            // text matches, wherever it occurs.
-            if (sSysObjectId.Contains("1.3.6.1.4.1.253"))
+            // The sysObjectID must lie under the enterprise prefix.
+            if (sSysObjectId.StartsWith("1.3.6.1.4.1.253."))
             {
                 return true;
             }
@@ -180,7 +179,7 @@ namespace FMUSnmpUtil
                     int m = hrOID.LastIndexOf('.') + 1;
                     //http://stackoverflow.com/questions/151051/get-number-from-string-in-c-sharp
 
-                    hrOID = string.Format("1.3.6.1.2.1.43.13.4.{0}.9", hrOID[m]);
+                    hrOID = string.Format("1.3.6.1.2.1.43.13.4.1.9.{0}", hrOID.Substring(m));
 
                     SimpleOID varSimpleOID = new SimpleOID();
                     varSimpleOID.oid = hrOID;
@@ -366,7 +365,7 @@ namespace FMUSnmpUtil
                     int    m     = hrOID.LastIndexOf('.') + 1;
 
                     // http://stackoverflow.com/questions/151051/get-number-from-string-in-c-sharp
-                    hrOID = string.Format("1.3.6.1.2.1.43.15.1.{0}.2", hrOID[m]);
+                    hrOID = string.Format("1.3.6.1.2.1.43.15.1.1.2.{0}", hrOID.Substring(m));
 
                     SimpleOID oidSimpleOID = new SimpleOID { oid = hrOID };
 
@@ -512,8 +511,8 @@ namespace FMUSnmpUtil
 
             List<String> output = m_snmp.GetList(oids);
 
-            // Both the name and the product are required; a partial answer means the device is not
-            // reported.
+            // Both the name and the product are asked for, a missing one coming back empty; no
+            // answer means the device is not reported.
             if (output == null
                 || output.Count < 2)
             {

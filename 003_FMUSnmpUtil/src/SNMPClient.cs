@@ -10,11 +10,10 @@ namespace FMUSnmpUtil
         /// </summary>
         /// <param name="ipAddr">IP Address of device.</param>
         /// <returns>True if the device answers, false otherwise.</returns>
-        public static bool SNMPPingWorks(string ipAddr, ushort timeout = 30000)
+        public static bool SNMPPingWorks(string ipAddr, ushort timeout = 30000, String cmtyStr = "public")
         {
-            // Always probes with the community "public", regardless of the community string the
-            // caller later uses.
-            SNMPV2Client snmpV2Client = new SNMPV2Client(ipAddr, timeout, "public");
+            // Probes with the community string the caller uses.
+            SNMPV2Client snmpV2Client = new SNMPV2Client(ipAddr, timeout, cmtyStr);
 
             String sSysObjID = snmpV2Client.Get("1.3.6.1.2.1.1.2.0");
 
@@ -39,7 +38,7 @@ namespace FMUSnmpUtil
             ISNMPClient snmpclient = null;
 
             // Check if SNMP V2 Ping works.
-            if (SNMPPingWorks(ipAddr, timeout))
+            if (SNMPPingWorks(ipAddr, timeout, cmtyStr))
             {
                 snmpclient = new SNMPV2Client(ipAddr, timeout, cmtyStr);
             }

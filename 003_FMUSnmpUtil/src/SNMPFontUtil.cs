@@ -182,7 +182,7 @@ namespace FMUSnmpUtil
                 }
                 else if (string.Equals(data, FIXED_RAM_TYPE, StringComparison.OrdinalIgnoreCase))
                 {
-                    MemIndices.MemType[0] = MIndex;
+                    MemIndices.MemType[3] = MIndex;
                 }
 
                 // A FlashIndex above zero replaces any flash index found on the printer; otherwise
@@ -363,8 +363,7 @@ namespace FMUSnmpUtil
                         }
 
                         // MemType slots left at -1 never equal a storage index the printer
-                        // reports, so they cannot match. MemType[3] is never assigned by
-                        // GetMemoryIndices and therefore stays -1.
+                        // reports, so they cannot match. MemType[3] holds the fixed RAM index.
                         if (int.Parse(FILESTORAGE1) == MemIndices.MemType[1])
                         {
                             FontList.List[i].StorageType = STORAGE_DISK;

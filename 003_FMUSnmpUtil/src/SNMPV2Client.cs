@@ -172,12 +172,15 @@ namespace FMUSnmpUtil
                 {
                     string value = oids[i].Data.ToString();
 
+                    // A missing value is kept as an empty string, so each result stands at the
+                    // position of its requested OID.
                     if (value != "NoSuchInstance" && value != "NoSuchObject")
                     {
-                        // Missing values are dropped rather than kept as placeholders, so result
-                        // positions no longer line up with the requested OIDs once any value is
-                        // missing.
                         dataList.Add(value);
+                    }
+                    else
+                    {
+                        dataList.Add(string.Empty);
                     }
                 }
 
@@ -264,10 +267,14 @@ namespace FMUSnmpUtil
                     Logger.Log(string.Format("SNMPV2client::GetBulk() - IP={0}, OID={1} error in response", m_printerIPEndPoint.Address, oid), Logger.Severity.INFORM_ONCE);
                 }
 
-                // The returned varbinds may run past the subtree of the requested OID; no subtree
-                // check is made, so values after the end of the table are included.
+                // The returned varbinds may run past the subtree of the requested OID; the values
+                // stop where they leave it.
                 for (int i = 0; i < response.Pdu().Variables.Count; i++)
                 {
+                    if (!response.Pdu().Variables[i].Id.ToString().StartsWith(oid + "."))
+                    {
+                        break;
+                    }
                     string value = response.Pdu().Variables[i].Data.ToString();
 
                     if (value != "NoSuchInstance" && value != "NoSuchObject")

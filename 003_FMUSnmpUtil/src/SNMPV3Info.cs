@@ -62,13 +62,12 @@ namespace FMUSnmpUtil
         /// <returns>True if available, false otherwise.</returns>
         public bool CheckForAllRequiredDetailsAvailable()
         {
-            // Only empty strings count as missing here; a property that is null compares unequal
-            // to "" and passes this check.
-            if (Authentication == ""
-                || Encryption == ""
-                || UserName == ""
-                || AuthPassword == ""
-                || PrivacyPassword == "")
+            // A null or empty value counts as missing.
+            if (string.IsNullOrEmpty(Authentication)
+                || string.IsNullOrEmpty(Encryption)
+                || string.IsNullOrEmpty(UserName)
+                || string.IsNullOrEmpty(AuthPassword)
+                || string.IsNullOrEmpty(PrivacyPassword))
             {
                 return false;
             }

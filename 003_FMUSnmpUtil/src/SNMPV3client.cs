@@ -93,10 +93,9 @@ namespace FMUSnmpUtil
 
         /// <summary>
         /// Maps the configured security level (case-insensitive) to a privacy provider. An
-        /// unrecognised level string falls back to the same result as NOAUTHNOPRIV. Returns null
-        /// when privacy is requested but the encryption name is neither DES nor AES, or the chosen
-        /// algorithm is not supported on this runtime, and callers pass that null straight into the
-        /// message constructor.
+        /// unrecognised level string falls back to the same result as NOAUTHNOPRIV. Throws
+        /// SnmpException, which every caller catches, when privacy is requested but the encryption
+        /// name is neither DES nor AES, or the chosen algorithm is not supported on this runtime.
         /// </summary>
         public IPrivacyProvider GetPrivacyProvider()
         {
@@ -127,7 +126,7 @@ namespace FMUSnmpUtil
                 else
                 {
                     Logger.Log("DES (ECB) is not supported by .NET Core.", Logger.Severity.Warning);
-                    return null;
+                    throw new SnmpException("unsupported privacy " + _snmpV3Info.Encryption);
                 }
             }
             else
@@ -189,7 +188,7 @@ namespace FMUSnmpUtil
                     // A report instead of a response means the first attempt was not accepted. The
                     // request is rebuilt with fresh message and request IDs and the just-received
                     // report as the discovery context, then sent once more. No third attempt is
-                    // made, so whatever comes back here is the final answer.
+                    // made: a second report means the request was refused.
                     response = new GetRequestMessage(VersionCode.V3, Messenger.NextMessageId,
                         Messenger.NextRequestId, new OctetString(_snmpV3Info.UserName),
                         new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
@@ -201,10 +200,10 @@ namespace FMUSnmpUtil
                     if (response.Pdu().ErrorStatus.ToInt32() != 0)
                         Logger.Log($"SNMPV3client::Get() - IP={m_printerIPEndPoint.Address}, OID={oid} error in response", Logger.Severity.Warning);
                 }
-                // Only the first variable is read. The agent's NoSuchInstance and NoSuchObject
-                // markers are turned into an empty result, so the caller cannot tell a missing OID
-                // from a failed request.
-                if (response.Pdu().Variables.Count >= 1)
+                // Only the first variable of a response is read. The agent's NoSuchInstance and
+                // NoSuchObject markers are turned into an empty result, so the caller cannot tell a
+                // missing OID from a failed request.
+                if (!(response is ReportMessage) && response.Pdu().Variables.Count >= 1)
                 {
                     string tmp = response.Pdu().Variables[0].Data.ToString();
                     if (tmp != "NoSuchInstance" && tmp != "NoSuchObject")
@@ -238,9 +237,9 @@ namespace FMUSnmpUtil
 
         /// <summary>
         /// Sends all OIDs in one request. Entries the agent marks NoSuchInstance or NoSuchObject
-        /// are dropped, so the returned list can be shorter than the input and positions may no
-        /// longer line up with the OIDs passed in. An empty input still makes both network round
-        /// trips.
+        /// are kept as empty strings, so positions line up with the OIDs passed in. A request
+        /// refused with a second report gives an empty list. An empty input still makes both
+        /// network round trips.
         /// </summary>
         public List<string> GetList(List<string> oid)
         {
@@ -283,13 +282,15 @@ namespace FMUSnmpUtil
                     if (response.Pdu().ErrorStatus.ToInt32() != 0)
                         Logger.Log($"SNMPV3client::GetList() - IP={m_printerIPEndPoint.Address} error in response", Logger.Severity.Warning);
                 }
-                // Keeps the order of the response. Only the marker values are skipped.
-                for (int i = 0; i < response.Pdu().Variables.Count; i++)
+                // Keeps the order of the response; a marker value becomes an empty string.
+                for (int i = 0; !(response is ReportMessage) && i < response.Pdu().Variables.Count; i++)
                 {
                     string tmp = response.Pdu().Variables[i].Data.ToString();
 
                     if (tmp != "NoSuchInstance" && tmp != "NoSuchObject")
                         values.Add(tmp);
+                    else
+                        values.Add(string.Empty);
                 }
             }
             catch (TimeoutException e)
@@ -348,7 +349,7 @@ namespace FMUSnmpUtil
                     if (response.Pdu().ErrorStatus.ToInt32() != 0)
                         Logger.Log($"SNMPV3client::GetNext() - IP={m_printerIPEndPoint.Address}, OID={simpleOID.oid}, error in response", Logger.Severity.Warning);
                 }
-                if (response.Pdu().Variables.Count >= 1)
+                if (!(response is ReportMessage) && response.Pdu().Variables.Count >= 1)
                 {
                     simpleOID.data = response.Pdu().Variables[0].Data.ToString();
                     simpleOID.oid = (response.Pdu().Variables[0].Id).ToString();
@@ -373,9 +374,8 @@ namespace FMUSnmpUtil
 
         /// <summary>
         /// Uses a GetBulk request with no non-repeaters and at most maxRepetitions (10) entries, so
-        /// one call returns at most ten values following the OID. Only values are returned, without
-        /// their OIDs, so a caller cannot tell where the walk stopped or whether it left the
-        /// subtree.
+        /// one call returns at most ten values following the OID, and only those inside its subtree.
+        /// Only values are returned, without their OIDs.
         /// </summary>
         public List<string> GetBulk(string oid)
         {
@@ -415,8 +415,11 @@ namespace FMUSnmpUtil
                     if (response.Pdu().ErrorStatus.ToInt32() != 0)
                         Logger.Log($"SNMPV3client::GetBulk() - IP={m_printerIPEndPoint.Address}, OID={oid}, error in response", Logger.Severity.Warning);
                 }
-                for (int i = 0; i < response.Pdu().Variables.Count; i++)
+                // The values stop where the varbinds leave the requested subtree.
+                for (int i = 0; !(response is ReportMessage) && i < response.Pdu().Variables.Count; i++)
                 {
+                    if (!response.Pdu().Variables[i].Id.ToString().StartsWith(oid + "."))
+                        break;
                     string tmp = response.Pdu().Variables[i].Data.ToString();
 
                     if (tmp != "NoSuchInstance" && tmp != "NoSuchObject")
@@ -439,8 +442,9 @@ namespace FMUSnmpUtil
         }
 
         /// <summary>
-        /// Writes all variables in one request. Success only means that at least as many variables
-        /// came back as were sent. The error status is logged but does not affect the result.
+        /// Writes all variables in one request. Success only means that a response, not a report,
+        /// brought back at least as many variables as were sent. The error status is logged but
+        /// does not affect the result.
         /// </summary>
         public bool Set(List<Variable> vList)
         {
@@ -474,9 +478,9 @@ namespace FMUSnmpUtil
                                                      new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
                                                      vList, GetPrivacyProvider(),
                                                      Messenger.MaxMessageSize, response).GetResponse((int)m_Timeout, m_printerIPEndPoint);
-                    // Checked right after the retry. The same test is repeated below for the
-                    // non-report path.
-                    if (response.Pdu().Variables.Count >= vList.Count)
+                    // Checked right after the retry; a second report means the write was refused.
+                    // The same test is repeated below for the non-report path.
+                    if (!(response is ReportMessage) && response.Pdu().Variables.Count >= vList.Count)
                         return true;
                 }
                 else
@@ -486,7 +490,7 @@ namespace FMUSnmpUtil
                         Logger.Log($"SNMPV3client::Set() - IP={m_printerIPEndPoint.Address}, error in response", Logger.Severity.Warning);
                     }
                 }
-                if (response.Pdu().Variables.Count >= vList.Count)
+                if (!(response is ReportMessage) && response.Pdu().Variables.Count >= vList.Count)
                     return true;
             }
             catch (TimeoutException e)
@@ -506,7 +510,7 @@ namespace FMUSnmpUtil
 
         /// <summary>
         /// Always writes the value as an octet string, so the OID must accept a string type.
-        /// Returns true when the response carries at least one variable.
+        /// Returns true when a response, not a report, carries at least one variable.
         /// </summary>
         public bool Set(string oid, string value)
         {
@@ -548,7 +552,7 @@ namespace FMUSnmpUtil
                         Logger.Log($"SNMPV3client::Set() - IP={m_printerIPEndPoint.Address}, OID={oid}, value={value} error in response", Logger.Severity.Warning);
                     }
                 }
-                if (response.Pdu().Variables.Count >= 1)
+                if (!(response is ReportMessage) && response.Pdu().Variables.Count >= 1)
                     return true;
             }
             catch (TimeoutException e)
