@@ -119,7 +119,7 @@ namespace FMUSockComm
                     {
                         font_data.FontType = 3;
                     }
-                    else if (lowerFontName.Contains("tl") || lowerFontName.Contains(".type1") ||
+                    else if (lowerFontName.Contains(".tl") || lowerFontName.Contains(".type1") ||
                         lowerFontName.Contains(".ppd") || lowerFontName.Contains(".pfb"))
                     {
                         font_data.FontType = 6;

@@ -26,13 +26,17 @@ internal class HTTPSocketUtil
                 {
                     var req = new HttpRequestMessage(HttpMethod.Post, url);
 
-                    using (FileStream fs = new FileStream(binFilePath, FileMode.Open))
+                    using (FileStream fs = new FileStream(binFilePath, FileMode.Open, FileAccess.Read))
                     {
                         // The file is read fully into memory, so its size must fit in an int-sized
-                        // array.
+                        // array. Reads go on until the whole file or its end is read.
                         byte[] fb = new byte[fs.Length];
-                        await fs.ReadAsync(fb, 0, (int)fs.Length);
-                        req.Content = new ByteArrayContent(fb);
+                        int read = 0, count;
+                        while (read < fb.Length && (count = await fs.ReadAsync(fb, read, fb.Length - read)) > 0)
+                        {
+                            read += count;
+                        }
+                        req.Content = new ByteArrayContent(fb, 0, read);
 
                         req.Content.Headers.ContentType = MediaTypeHeaderValue.Parse("application/octet-stream");
 
