@@ -16,10 +16,12 @@ namespace FMU.Tests
         {
             FMURoot root = Printers.Root();
             PrinterData printer = Printers.Saved(root, Printers.Full);
+            int seen = Printers.Jobs(Printers.Full).Length;
             root.DoBarCodeOperation(printer, EnumCollection.BarcodeOperation.DELETE);
             Assert.False(root.GetBarCodeInstalledStatus(printer));
 
-            int seen = Printers.Jobs(Printers.Full).Length;
+            // The delete job is kept before the next ones are counted.
+            seen += Printers.JobsAfter(Printers.Full, seen).Length;
             Assert.False(root.DoBarCodeOperation(printer, EnumCollection.BarcodeOperation.TEST_PRINT));
             Assert.True(root.DoBarCodeOperation(printer, EnumCollection.BarcodeOperation.INSTALL, true));
             Assert.Equal(new[] { Script("XIBU.ps"), Script("TestIBU.prn") }, Printers.JobsAfter(Printers.Full, seen, 2));

@@ -53,6 +53,7 @@ namespace FMU.Tests
             Assert.Equal(102, times.FontID);
             Assert.Equal(FontData.SupportedPDLType.PCL, times.PDLType);
             Assert.Equal(FontData.SupportedPersistenceType.Permanent, times.PersistenceType);
+            Assert.Equal(FontData.SupportedStorageType.ROM, times.StorageType);
             Assert.Equal(FontData.SupportedStorageType.HDD, fonts[2].StorageType);
             Assert.Equal(FontData.SupportedPersistenceType.Downloaded, fonts[2].PersistenceType);
             Assert.Equal(FontData.SupportedStorageType.FLASH, fonts[3].StorageType);
@@ -196,6 +197,14 @@ namespace FMU.Tests
             Assert.Equal(2, both.Length);
             Assert.Contains("/FontType 42 def", both[0]);
             AssertDownloadSize(both[1]);
+
+            // A font whose type was not read first goes out as one job holding both halves.
+            seen = Printers.Jobs(Printers.Full).Length;
+            FontData unread = new FontData { FontFilePath = ttf, TargetPDLType = FontData.SupportedPDLType.PSANDPCL };
+            Assert.Equal(FontUtility.eFontErrorCode.eSuccess, root.AddFont(printer, unread));
+            string combined = Printers.JobsAfter(Printers.Full, seen).Single();
+            Assert.Single(Regex.Matches(combined, "@PJL FSDOWNLOAD"));
+            Assert.Contains("/FontType 42 def", combined);
         }
 
         [Fact]
@@ -222,6 +231,15 @@ namespace FMU.Tests
             // The overlay loses its last '@' and the seven characters after it.
             Assert.Contains("\u001B&f12y0X\u001BE\u001B&l0OLETTERHEAD\u001B&f1X\n\u001B&f12y1x10X", macro);
             AssertDownloadSize(macro);
+
+            // An overlay with no '@' goes out whole, its bytes unchanged.
+            string binary = Path.Combine(folder, "memo.prn");
+            File.WriteAllBytes(binary, new byte[] { 0x1B, (byte)'E', 0xE9, 0xFF, 0x80, (byte)'\n' });
+            seen = Printers.Jobs(Printers.Full).Length;
+            overlay = Font(root, binary);
+            overlay.FontID = 12;
+            Assert.Equal(FontUtility.eFontErrorCode.eSuccess, root.AddFont(printer, overlay));
+            Assert.Contains("\u001B&f12y0X\u001BE\u00E9\u00FF\u0080\n\u001B&f12y1x10X", Printers.JobsAfter(Printers.Full, seen).Single());
         }
 
         [Fact]
@@ -256,6 +274,13 @@ namespace FMU.Tests
             string export = Path.Combine(folder, "fonts.exp");
             Assert.Equal(FontUtility.eFontErrorCode.eSuccess, root.ExportFontListToFile(printer, Font(root, Pfa(folder)), export));
             Assert.Contains("(Nimbus Sans)download_font", File.ReadAllText(export));
+
+            // A model that is first tried with a direct TrueType job, exporting to a file that exists.
+            PrinterData listed = null;
+            Assert.True(root.AddPrinter(Printers.Full, ref listed));
+            listed.ModelName = "Obrefen 7120";
+            Assert.Equal(FontUtility.eFontErrorCode.eSuccess, root.ExportFontListToFile(listed, Font(root, Fonts.Copy(Fonts.TrueType, folder)), export, FontData.SupportedPDLType.PCL));
+            Assert.Contains("NAME=\"0:\\pcl\\fonts\\DejaVu Sans\"", File.ReadAllText(export));
             Assert.Equal(seen, Printers.Jobs(Printers.Full).Length);
         }
 

@@ -67,6 +67,14 @@ namespace FMU.Tests
             PrinterData[] found = Discover(root, () => root.DiscoverDevice("255.255.255.240", "10.77.0.1"));
 
             Assert.Equal(new[] { Printers.Full, Printers.LowEnd }, found.Select(p => p.IPAddress).OrderBy(ip => ip));
+
+            // The same search from a DiscoveryUtility made without settings.
+            DiscoveryUtility plain = new DiscoveryUtility();
+            var complete = new ManualResetEventSlim();
+            plain.EventHandleMethods((s, e) => { }, (s, e) => complete.Set());
+            plain.DiscoverPrinters("255.255.255.240", "10.77.0.1");
+            Assert.True(complete.Wait(TimeSpan.FromSeconds(120)));
+            Assert.NotNull(plain.GetDiscoveredPrinterList().GetPrinterData(Printers.Full));
         }
 
         [Fact]
@@ -185,7 +193,9 @@ namespace FMU.Tests
             PersistentStore<PrinterListData> store = new PersistentStore<PrinterListData> { FileName = "PersistentPrinters.dat" };
             PrinterListData saved = store.Read();
             Assert.NotNull(saved.GetPrinterData(Printers.Full));
-            saved.Add(new PrinterData { IPAddress = "10.77.0.9", ModelName = "gone" });
+            PrinterData gone = new PrinterData { IPAddress = "10.77.0.9", ModelName = "gone" };
+            Assert.StartsWith(Path.GetDirectoryName(typeof(PrinterData).Assembly.Location), gone.MimicPath);
+            saved.Add(gone);
             store.Write(saved);
 
             FMURoot root = Printers.Root();
