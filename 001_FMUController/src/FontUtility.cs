@@ -1156,11 +1156,11 @@ namespace FMUController
             }
 
             //no Macro.
-            if (szFileName.EndsWith(EXT_EXP))
+            if (HasExt(szFileName, EXT_EXP))
             {
                 return DIRECT_DOWNLOAD_FILE;
             }
-            else if (szFileName.EndsWith(EXT_FRM))
+            else if (HasExt(szFileName, EXT_FRM))
             {
                 return INVALID_PS_FILE;
             }
@@ -1185,11 +1185,11 @@ namespace FMUController
         }
 
         /// <summary>
-        /// The comparison is case-sensitive, so ".PRN" does not count as ".prn".
+        /// The comparison ignores case, so ".PRN" counts as ".prn".
         /// </summary>
         private bool HasExt(string szFilename, string szExt)
         {
-            return szFilename.EndsWith(szExt);
+            return szFilename.EndsWith(szExt, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
