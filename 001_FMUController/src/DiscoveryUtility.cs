@@ -20,12 +20,8 @@ namespace FMUController
 
         private Thread _discoveryThread;
 
-        public DiscoveryUtility()
+        public DiscoveryUtility() : this(null, false)
         {
-            AutoExtendNetworkSearch = false;
-            _dictPrinterProfileData = new PrinterProfileDictionary();
-            _listPrinterData = new PrinterListData();
-            _deviceDiscovery = new DeviceDiscovery(_snmpV3Info);
         }
 
         public DiscoveryUtility(SNMPV3Info snmpV3Info, bool AutoExtendSearch)
