@@ -11,7 +11,6 @@ namespace FMUSnmpUtil
 {
     class SNMPV3client : ISNMPClient
     {
-        private const VersionCode v2 = VersionCode.V2;
         private IPEndPoint m_printerIPEndPoint = null;
         /// <summary>
         /// Milliseconds. It is a ushort, so the largest possible timeout is 65535 ms.
@@ -83,7 +82,7 @@ namespace FMUSnmpUtil
         {
             _snmpV3Info = snmpV3Info;
             Discoverer discoverer = new Discoverer();
-            discoverer.AgentFound += new EventHandler<AgentFoundEventArgs>(this.DiscovererAgentFound);
+            discoverer.AgentFound += DiscovererAgentFound;
             // Sends to the limited broadcast address on port 161, so only the local subnet is
             // reached.
             discoverer.Discover(VersionCode.V3, new IPEndPoint(IPAddress.Broadcast, 161), null, 6000);
@@ -167,7 +166,7 @@ namespace FMUSnmpUtil
                 // carrying the agent's engine ID, boots and time, which the real request below
                 // needs before it can be authenticated or encrypted.
                 ReportMessage report = Messenger.GetNextDiscovery(SnmpType.GetRequestPdu).GetResponse(
-                            (int)m_Timeout, m_printerIPEndPoint);
+                            m_Timeout, m_printerIPEndPoint);
 
                 // The context name goes out empty whenever the field is null or whitespace.
                 // GetPrivacyProvider is evaluated here and again on a retry, so each send builds
@@ -177,7 +176,7 @@ namespace FMUSnmpUtil
                             new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
                             new List<Variable>() { new Variable(new ObjectIdentifier(oid)) },
                             GetPrivacyProvider(), Messenger.MaxMessageSize, report).GetResponse(
-                            (int)m_Timeout, m_printerIPEndPoint);
+                            m_Timeout, m_printerIPEndPoint);
 
                 if (response is ReportMessage)
                 {
@@ -193,7 +192,7 @@ namespace FMUSnmpUtil
                         Messenger.NextRequestId, new OctetString(_snmpV3Info.UserName),
                         new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
                         new List<Variable>() { new Variable(new ObjectIdentifier(oid)) },
-                        GetPrivacyProvider(), Messenger.MaxMessageSize, response).GetResponse((int)m_Timeout, m_printerIPEndPoint);
+                        GetPrivacyProvider(), Messenger.MaxMessageSize, response).GetResponse(m_Timeout, m_printerIPEndPoint);
                 }
                 else
                 {
@@ -256,13 +255,13 @@ namespace FMUSnmpUtil
             try
             {
                 ReportMessage report = Messenger.GetNextDiscovery(SnmpType.GetRequestPdu).GetResponse(
-                                    (int)m_Timeout, m_printerIPEndPoint);
+                                    m_Timeout, m_printerIPEndPoint);
 
                 ISnmpMessage response = new GetRequestMessage(VersionCode.V3, Messenger.NextMessageId,
                             Messenger.NextRequestId, new OctetString(_snmpV3Info.UserName),
                             new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
                             vList, GetPrivacyProvider(), Messenger.MaxMessageSize, report).GetResponse(
-                            (int)m_Timeout, m_printerIPEndPoint);
+                            m_Timeout, m_printerIPEndPoint);
 
                 if (response is ReportMessage)
                 {
@@ -270,12 +269,12 @@ namespace FMUSnmpUtil
                         Logger.Log($"SNMPV3client::GetList() - IP={m_printerIPEndPoint.Address} wrong report message received", Logger.Severity.Warning);
                     else if (response.Pdu().Variables[0].Id != Messenger.NotInTimeWindow)
                         Logger.Log($"SNMPV3client::GetList() - IP={m_printerIPEndPoint.Address} error NotInTimeWindow", Logger.Severity.Warning);
-                    response = new Lextm.SharpSnmpLib.Messaging.GetRequestMessage(VersionCode.V3,
+                    response = new GetRequestMessage(VersionCode.V3,
                             Messenger.NextMessageId, Messenger.NextRequestId,
                             new OctetString(_snmpV3Info.UserName), // authentication username
                             new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
                             vList, GetPrivacyProvider(), Messenger.MaxMessageSize, response).GetResponse(
-                            (int)m_Timeout, m_printerIPEndPoint);
+                            m_Timeout, m_printerIPEndPoint);
                 }
                 else
                 {
@@ -322,14 +321,14 @@ namespace FMUSnmpUtil
             try
             {
                 ReportMessage report = Messenger.GetNextDiscovery(SnmpType.GetRequestPdu).GetResponse(
-                            (int)m_Timeout, m_printerIPEndPoint);
+                            m_Timeout, m_printerIPEndPoint);
 
                 ISnmpMessage response = new GetNextRequestMessage(VersionCode.V3, Messenger.NextMessageId,
                             Messenger.NextRequestId, new OctetString(_snmpV3Info.UserName),
                             new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
                             new List<Variable>() { new Variable(new ObjectIdentifier(simpleOID.oid)) },
                             GetPrivacyProvider(), Messenger.MaxMessageSize, report).GetResponse(
-                            (int)m_Timeout, m_printerIPEndPoint);
+                            m_Timeout, m_printerIPEndPoint);
 
                 if (response is ReportMessage)
                 {
@@ -342,7 +341,7 @@ namespace FMUSnmpUtil
                         new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
                         new List<Variable>() { new Variable(new ObjectIdentifier(simpleOID.oid)) },
                         GetPrivacyProvider(), Messenger.MaxMessageSize, response).GetResponse(
-                        (int)m_Timeout, m_printerIPEndPoint);
+                        m_Timeout, m_printerIPEndPoint);
                 }
                 else
                 {
@@ -352,7 +351,7 @@ namespace FMUSnmpUtil
                 if (!(response is ReportMessage) && response.Pdu().Variables.Count >= 1)
                 {
                     simpleOID.data = response.Pdu().Variables[0].Data.ToString();
-                    simpleOID.oid = (response.Pdu().Variables[0].Id).ToString();
+                    simpleOID.oid = response.Pdu().Variables[0].Id.ToString();
                     if (simpleOID.data != "NoSuchInstance" && simpleOID.data != "NoSuchObject")
                         return true;
                 }
@@ -385,7 +384,7 @@ namespace FMUSnmpUtil
                 // Discovery is done with a GetBulk PDU type here, while the other operations use
                 // the GetRequest type.
                 ReportMessage report = Messenger.GetNextDiscovery(SnmpType.GetBulkRequestPdu).GetResponse(
-                                                (int)m_Timeout, m_printerIPEndPoint);
+                                                m_Timeout, m_printerIPEndPoint);
 
                 ISnmpMessage response = new GetBulkRequestMessage(VersionCode.V3, Messenger.NextMessageId,
                             Messenger.NextRequestId, new OctetString(_snmpV3Info.UserName),
@@ -393,7 +392,7 @@ namespace FMUSnmpUtil
                             nonRepeaters, maxRepetitions,
                             new List<Variable>() { new Variable(new ObjectIdentifier(oid)) },
                             GetPrivacyProvider(), Messenger.MaxMessageSize, report).GetResponse(
-                            (int)m_Timeout, m_printerIPEndPoint);
+                            m_Timeout, m_printerIPEndPoint);
 
                 if (response is ReportMessage)
                 {
@@ -407,7 +406,7 @@ namespace FMUSnmpUtil
                         nonRepeaters, maxRepetitions,
                         new List<Variable>() { new Variable(new ObjectIdentifier(oid)) },
                         GetPrivacyProvider(), Messenger.MaxMessageSize, response).GetResponse(
-                        (int)m_Timeout, m_printerIPEndPoint);
+                        m_Timeout, m_printerIPEndPoint);
                 }
                 else
                 {
@@ -453,14 +452,14 @@ namespace FMUSnmpUtil
                 // Discovery uses the GetRequest PDU type even though a Set follows. Only the
                 // report's engine data is reused.
                 ReportMessage report = Messenger.GetNextDiscovery(SnmpType.GetRequestPdu)
-                                            .GetResponse((int)m_Timeout, m_printerIPEndPoint);
+                                            .GetResponse(m_Timeout, m_printerIPEndPoint);
 
                 ISnmpMessage response = new SetRequestMessage(VersionCode.V3, Messenger.NextMessageId, Messenger.NextRequestId,
                                                               new OctetString(_snmpV3Info.UserName),
                                                               new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
                                                               vList, GetPrivacyProvider(),
                                                               Messenger.MaxMessageSize, report)
-                                        .GetResponse((int)m_Timeout, m_printerIPEndPoint);
+                                        .GetResponse(m_Timeout, m_printerIPEndPoint);
 
                 if (response is ReportMessage)
                 {
@@ -477,7 +476,7 @@ namespace FMUSnmpUtil
                                                      new OctetString(_snmpV3Info.UserName),
                                                      new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
                                                      vList, GetPrivacyProvider(),
-                                                     Messenger.MaxMessageSize, response).GetResponse((int)m_Timeout, m_printerIPEndPoint);
+                                                     Messenger.MaxMessageSize, response).GetResponse(m_Timeout, m_printerIPEndPoint);
                     // Checked right after the retry; a second report means the write was refused.
                     // The same test is repeated below for the non-report path.
                     if (!(response is ReportMessage) && response.Pdu().Variables.Count >= vList.Count)
@@ -517,7 +516,7 @@ namespace FMUSnmpUtil
             try
             {
                 ReportMessage report = Messenger.GetNextDiscovery(SnmpType.GetRequestPdu)
-                                            .GetResponse((int)m_Timeout, m_printerIPEndPoint);
+                                            .GetResponse(m_Timeout, m_printerIPEndPoint);
 
                 ISnmpMessage response = new SetRequestMessage(VersionCode.V3, Messenger.NextMessageId,
                                                               Messenger.NextRequestId,
@@ -525,7 +524,7 @@ namespace FMUSnmpUtil
                                                               new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
                                                               new List<Variable>() { new Variable(new ObjectIdentifier(oid), new OctetString(value)) },
                                                               GetPrivacyProvider(),
-                                                              Messenger.MaxMessageSize, report).GetResponse((int)m_Timeout, m_printerIPEndPoint);
+                                                              Messenger.MaxMessageSize, report).GetResponse(m_Timeout, m_printerIPEndPoint);
 
                 if (response is ReportMessage)
                 {
@@ -543,7 +542,7 @@ namespace FMUSnmpUtil
                                                      new OctetString(string.IsNullOrWhiteSpace(m_contextName) ? string.Empty : m_contextName),
                                                      new List<Variable>() { new Variable(new ObjectIdentifier(oid), new OctetString(value)) },
                                                      GetPrivacyProvider(),
-                                                     Messenger.MaxMessageSize, response).GetResponse((int)m_Timeout, m_printerIPEndPoint);
+                                                     Messenger.MaxMessageSize, response).GetResponse(m_Timeout, m_printerIPEndPoint);
                 }
                 else
                 {
