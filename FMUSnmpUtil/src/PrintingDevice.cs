@@ -67,7 +67,7 @@ namespace FMUSnmpUtil
         public bool IsObrefenDevice(String sSysObjectId)
         {
             // The sysObjectID must lie under the enterprise prefix.
-            if (sSysObjectId.StartsWith("1.3.6.1.4.1.253."))
+            if (sSysObjectId.StartsWith(SnmpConstants.SNMP_IS_TALRIRA_PRINTER + "."))
             {
                 return true;
             }
@@ -77,14 +77,13 @@ namespace FMUSnmpUtil
 
         public bool IsPrinter()
         {
-            String OID = "1.3.6.1.2.1.43";
-            SimpleOID simpleOID = new SimpleOID { oid = OID};
+            SimpleOID simpleOID = new SimpleOID { oid = SnmpConstants.SNMP_IS_PRINTER };
 
             if (m_snmp != null && m_snmp.GetNext(ref simpleOID))
             {
                 // GetNext returns the first object after the Printer MIB root; the device counts
                 // as a printer only if that object's OID lies under the root.
-                if (simpleOID.oid.Contains("1.3.6.1.2.1.43"))
+                if (simpleOID.oid.Contains(SnmpConstants.SNMP_IS_PRINTER))
                 {
                     return true;
                 }
@@ -270,28 +269,28 @@ namespace FMUSnmpUtil
             // DEVICE_FLASH "1.3.6.1.2.1.25.2.1.9"
 
             SimpleOID simpleOID = new SimpleOID();
-            simpleOID.oid       = "1.3.6.1.2.1.25.2.3.1.2";
+            simpleOID.oid       = SnmpConstants.SNMP_STORAGE_TYPE;
 
             // Walks hrStorageType; the loop ends when GetNext leaves the column subtree or fails.
             // Storage types ending in .4 or .5 both count as hard disk.
             while (m_snmp != null && m_snmp.GetNext(ref simpleOID))
             {
-                if (simpleOID.oid.IndexOf("1.3.6.1.2.1.25.2.3.1.2") == -1)
+                if (simpleOID.oid.IndexOf(SnmpConstants.SNMP_STORAGE_TYPE) == -1)
                 {
                     break;
                 }
 
                 String data = simpleOID.data;
 
-                if (string.Equals(data, "1.3.6.1.2.1.25.2.1.4", StringComparison.OrdinalIgnoreCase) || string.Equals(data, "1.3.6.1.2.1.25.2.1.5", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(data, SnmpConstants.SNMP_ID_STORAGE_HARDDISK, StringComparison.OrdinalIgnoreCase) || string.Equals(data, SnmpConstants.SNMP_ID_STORAGE_HD_GREEN, StringComparison.OrdinalIgnoreCase))
                 {
                     hdd = true;
                 }
-                else if (string.Equals(data, "1.3.6.1.2.1.25.2.1.9", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(data, SnmpConstants.SNMP_ID_STORAGE_FLASH, StringComparison.OrdinalIgnoreCase))
                 {
                     flash = true;
                 }
-                else if (string.Equals(data, "1.3.6.1.2.1.25.2.1.8", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(data, SnmpConstants.SNMP_ID_STORAGE_RAMDISK, StringComparison.OrdinalIgnoreCase))
                 {
                     ramdisk = true;
                 }
@@ -435,11 +434,11 @@ namespace FMUSnmpUtil
 
         public void GetDeviceStorageIndexNative(string ipAddr, String sProduct, string communityName, ref bool Hdd, ref bool SSD)
         {
-            string hrDeviceType_OID   = "1.3.6.1.2.1.25.3.2.1.1.11";
-            string hrDeviceDescr_OID  = "1.3.6.1.2.1.25.3.2.1.1.45";
+            string hddIndex_OID   = SnmpConstants.SNMP_HR_DEVICE_INDEX_HDD_OID;
+            string ssdIndex_OID   = SnmpConstants.SNMP_HR_DEVICE_INDEX_SSD_OID;
 
-            string hrDeviceType_Val   = string.Empty;
-            string hrDeviceDescr_Val  = string.Empty;
+            string hddIndex_Val   = string.Empty;
+            string ssdIndex_Val   = string.Empty;
 
             // For these models the exact product name, ignoring case, selects a vendor-specific
             // OID in place of the standard one.
@@ -448,22 +447,22 @@ namespace FMUSnmpUtil
                 || string.Equals(sProduct, "Obrefen VersaLink B620 Printer", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(sProduct, "Obrefen VersaLink B625 Printer", StringComparison.OrdinalIgnoreCase))
             {
-                hrDeviceType_OID = "1.3.6.1.4.1.253.8.55.6.9";
+                hddIndex_OID = SnmpConstants.XCM_OPT_HARD_DRIVE_INDEX_HDD_OID;
             }
 
             if (m_snmp != null)
             {
                 // A null result is skipped; a non-numeric value fails TryParse and sets nothing.
-                hrDeviceType_Val = m_snmp.Get(hrDeviceType_OID);
+                hddIndex_Val = m_snmp.Get(hddIndex_OID);
 
-                if (hrDeviceType_Val != null)
+                if (hddIndex_Val != null)
                 {
                     int type = 0;
 
-                    if (int.TryParse(hrDeviceType_Val, out type))
+                    if (int.TryParse(hddIndex_Val, out type))
                     {
                         // Type 11 or 3 counts as a hard disk index.
-                        if (type == 11 || type == 3)
+                        if (type == SnmpConstants.SNMP_HR_DEVICE_INDEX_HDD || type == SnmpConstants.INDEX_OPT_HARD_DRIVE_ENABLED)
                         {
                             Hdd = true;
                         }
@@ -473,15 +472,15 @@ namespace FMUSnmpUtil
 
             if (m_snmp != null)
             {
-                hrDeviceDescr_Val = m_snmp.Get(hrDeviceDescr_OID);
+                ssdIndex_Val = m_snmp.Get(ssdIndex_OID);
 
-                if (hrDeviceDescr_Val != null)
+                if (ssdIndex_Val != null)
                 {
                     int type = 0;
 
-                    if (int.TryParse(hrDeviceDescr_Val, out type))
+                    if (int.TryParse(ssdIndex_Val, out type))
                     {
-                        if (type == 45)
+                        if (type == SnmpConstants.SNMP_HR_DEVICE_INDEX_SSD)
                         {
                             SSD = true;
                         }
@@ -497,7 +496,7 @@ namespace FMUSnmpUtil
                 return false;
             }
 
-            m_sSysObjId = m_snmp.Get("1.3.6.1.2.1.1.2.0");
+            m_sSysObjId = m_snmp.Get(SnmpConstants.SNMP_PING_OID);
 
             // Empty text means no answer; the device is then not reported.
             if (m_sSysObjId == string.Empty)
@@ -519,8 +518,8 @@ namespace FMUSnmpUtil
                 return false;
             }
 
-            m_sName = output[0].ToString();
-            m_sProduct = output[1].ToString();
+            m_sName = output[0];
+            m_sProduct = output[1];
 
             return true;
         }

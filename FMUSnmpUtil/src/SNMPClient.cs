@@ -15,7 +15,7 @@ namespace FMUSnmpUtil
             // Probes with the community string the caller uses.
             SNMPV2Client snmpV2Client = new SNMPV2Client(ipAddr, timeout, cmtyStr);
 
-            String sSysObjID = snmpV2Client.Get("1.3.6.1.2.1.1.2.0");
+            String sSysObjID = snmpV2Client.Get(SnmpConstants.SNMP_PING_OID);
 
             // Only an empty string counts as no answer; a null result would pass this check and
             // return true.
@@ -51,7 +51,7 @@ namespace FMUSnmpUtil
                     {
                         SNMPV3client snmpV3Client = new SNMPV3client(ipAddr, snmpV3Info, timeout);
 
-                        String sSysObjID = snmpV3Client.Get("1.3.6.1.2.1.1.2.0");
+                        String sSysObjID = snmpV3Client.Get(SnmpConstants.SNMP_PING_OID);
 
                         // A reply containing a dot is taken as a valid OID; if Get returns null,
                         // Contains throws.
