@@ -1,9 +1,3 @@
-#pragma warning disable 8600
-#pragma warning disable 8602
-#pragma warning disable 8604
-#pragma warning disable 8618
-#pragma warning disable 8625
-
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,17 +11,12 @@ namespace FMUSnmpUtil
         private string m_sIPAddress = string.Empty;
         private string m_sProduct = string.Empty;
 
-        private int MAX_PATH = 256;
+        private int FONT_LIST_GROWTH = 256;
 
         private const string LJ_PCL_FONT_INFO = "1.3.6.1.4.1.253.8.57.3.1.1";
         private const string FONTNAME_PREFIX = "1.3.6.1.4.1.253.8.51.5.1.1.4";
 
         private const string FIXED_RAM_TYPE = "1.3.6.1.2.1.25.2.1.1";
-        private const string REMOVEABLE_DISK = "1.3.6.1.2.1.25.2.1.2";
-        private const string DISK_TYPE = "1.3.6.1.2.1.25.2.1.3";
-        private const string PRINTER_RAM = "1.3.6.1.2.1.25.2.1.4";
-        private const string PRINTER_CACHE = "1.3.6.1.2.1.25.2.1.5";
-        private const string FLASH_MEMORY = "1.3.6.1.2.1.25.2.1.9";
 
         private const int FONT_TYPE_PRIVATE = 100;
         private const int FONT_TYPE_BUILTIN = 6;
@@ -37,8 +26,8 @@ namespace FMUSnmpUtil
         private const int PERSISTENCE_STATIONARY = 4;
         private const int PERSISTENCE_WORMFONT = 5;
 
-        private const int STORAGE_DISK = 1;
-        private const int STORAGE_RAM = 2;
+        private const int STORAGE_RAM = 1;
+        private const int STORAGE_HDD = 2;
         private const int STORAGE_FIXEDRAM = 3;
         private const int STORAGE_FLASH = 4;
 
@@ -62,14 +51,14 @@ namespace FMUSnmpUtil
             int result = 1;
             // The index is embedded in a command string that names the font-info table. The action
             // code and this string are sent together in one Set request.
-            string abs_path = string.Format("OI=1.3.6.1.4.1.253.8.57.3.1.1:OV={0}:", index);
+            string command = string.Format("OI=1.3.6.1.4.1.253.8.57.3.1.1:OV={0}:", index);
 
-            string SMNP_ACTION_OID = "1.3.6.1.4.1.253.8.53.5.2.1.2.1";
+            string SNMP_ACTION_OID = "1.3.6.1.4.1.253.8.53.5.2.1.2.1";
             string SNMP_EXECUTE_COMBIIUNTERPRINTER = "1.3.6.1.4.1.253.8.53.5.2.1.3.1";
 
             List<Variable> varList = new List<Variable>();
-            varList.Add(new Variable(new ObjectIdentifier(SMNP_ACTION_OID), new Lextm.SharpSnmpLib.Integer32(1902)));
-            varList.Add(new Variable(new ObjectIdentifier(SNMP_EXECUTE_COMBIIUNTERPRINTER), new Lextm.SharpSnmpLib.OctetString(abs_path)));
+            varList.Add(new Variable(new ObjectIdentifier(SNMP_ACTION_OID), new Integer32(1902)));
+            varList.Add(new Variable(new ObjectIdentifier(SNMP_EXECUTE_COMBIIUNTERPRINTER), new OctetString(command)));
 
             // Returns 0 only when the Set succeeds. A missing client or a failed Set both give 1.
             // The ipaddr argument is not used; the client created in the constructor is used
@@ -85,13 +74,13 @@ namespace FMUSnmpUtil
         /// </summary>
         /// <param name="ipAddress">loaded printer ip address</param>
         /// <returns>list of fonts found on the printer</returns>
-        public List<Font_data> GetPrinterFontList(string ipAddress, int StartingIndex, int FalshIndex, int NameIndex)
+        public List<Font_data> GetPrinterFontList(string ipAddress, int StartingIndex, int FlashIndex, int NameIndex)
         {
             FONT_DATA_LIST list = new FONT_DATA_LIST();
             List<Font_data> lst = new List<Font_data>();
             // The return code is ignored. On failure the list keeps NumberOfFonts at its default,
             // so the loop below adds nothing.
-            this.GetPrinterFontListNative(ipAddress, ref list, StartingIndex, FalshIndex, NameIndex);
+            this.GetPrinterFontListNative(ipAddress, ref list, StartingIndex, FlashIndex, NameIndex);
             for (int i = 0; i < list.NumberOfFonts; i++)
             {
                 Font_data record = new Font_data();
@@ -112,7 +101,7 @@ namespace FMUSnmpUtil
         /// <param name="ipAddr">loaded printer ip address</param>
         /// <param name="FontList">containt of font list</param>
         /// <returns>0 for pass or others for error code</returns>
-        private int GetPrinterFontListNative(string ipAddr, ref FONT_DATA_LIST FontList, int StartingIndex, int FalshIndex, int NameIndex)
+        private int GetPrinterFontListNative(string ipAddr, ref FONT_DATA_LIST FontList, int StartingIndex, int FlashIndex, int NameIndex)
         {
             int retVal = -1;
             // Eight MemType slots are all set to -1 so that unmatched slots never equal a real
@@ -121,7 +110,7 @@ namespace FMUSnmpUtil
             for (int i = 0; i < 8; i++)
                 MemIndices.MemType[i] = -1;
 
-            retVal = GetMemoryIndices(ref MemIndices, FalshIndex, ipAddr, "");
+            retVal = GetMemoryIndices(ref MemIndices, FlashIndex, ipAddr, "");
 
             if (retVal >= 0)
                 retVal = FillFontList(ref MemIndices, ref FontList, ipAddr, "", StartingIndex, NameIndex);
@@ -141,9 +130,8 @@ namespace FMUSnmpUtil
         {
             MemIndices.HDDIndexCount = -1;
             int MIndex;
-            const string sTypeTokenSD = "1.3.6.1.2.1.25.2.3.1.2";
             SimpleOID oid = new SimpleOID();
-            oid.oid = sTypeTokenSD;
+            oid.oid = SnmpConstants.SNMP_STORAGE_TYPE;
 
             // The walk starts at the column OID itself and GetNext moves oid forward one row per
             // call. It stops when the returned OID leaves the column or when GetNext fails. Either
@@ -151,32 +139,32 @@ namespace FMUSnmpUtil
             while (m_snmp != null && m_snmp.GetNext(ref oid))
             {
                 // Any substring match counts as still inside the column. An OID that only contains
-                // sTypeTokenSD somewhere in its middle would also keep the loop going.
-                if (oid.oid.IndexOf(sTypeTokenSD) == -1)
+                // the column OID somewhere in its middle would also keep the loop going.
+                if (oid.oid.IndexOf(SnmpConstants.SNMP_STORAGE_TYPE) == -1)
                 {
                     break;
                 }
                 MIndex = GetOIDLastIndex(oid.oid);
                 String data = oid.data;
-                if (string.Equals(data, PRINTER_RAM, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(data, PRINTER_CACHE, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(data, SnmpConstants.SNMP_ID_STORAGE_HARDDISK, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(data, SnmpConstants.SNMP_ID_STORAGE_HD_GREEN, StringComparison.OrdinalIgnoreCase))
                 {
                     MemIndices.MemType[2] = MIndex;
                     MemIndices.HDDIndexCount++;
                     // HDDIndexCount starts at -1 and is incremented before the store, so the first
-                    // RAM or cache index lands in slot 0. The search in FillFontList runs k from 0
+                    // disk index lands in slot 0. The search in FillFontList runs k from 0
                     // to HDDIndexCount inclusive, and not at all while it is -1.
                     MemIndices.HDDIndexArr[MemIndices.HDDIndexCount] = MIndex;
                 }
-                else if (string.Equals(data, FLASH_MEMORY, StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(data, SnmpConstants.SNMP_ID_STORAGE_FLASH, StringComparison.OrdinalIgnoreCase))
                 {
                     MemIndices.MemType[4] = MIndex;
                 }
-                else if (string.Equals(data, DISK_TYPE, StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(data, SnmpConstants.SNMP_ID_STORAGE_VIRTUAL, StringComparison.OrdinalIgnoreCase))
                 {
                     MemIndices.MemType[5] = MIndex;
                 }
-                else if (string.Equals(data, REMOVEABLE_DISK, StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(data, SnmpConstants.SNMP_ID_STORAGE_RAM, StringComparison.OrdinalIgnoreCase))
                 {
                     MemIndices.MemType[1] = MIndex;
                 }
@@ -186,7 +174,7 @@ namespace FMUSnmpUtil
                 }
 
                 // A FlashIndex above zero replaces any flash index found on the printer; otherwise
-                // the FLASH_MEMORY row found by the walk is kept.
+                // the flash row found by the walk is kept.
                 if (FlashIndex > 0)
                 {
                     MemIndices.MemType[4] = FlashIndex;
@@ -210,7 +198,7 @@ namespace FMUSnmpUtil
             // string is parsed. A non-numeric last arc throws instead of returning -1.
             int i = oid.LastIndexOf(".") + 1;
             int length = oid.Length - i;
-            return int.Parse((oid.Substring(i, length)).ToString());
+            return int.Parse(oid.Substring(i, length));
         }
 
         /// <summary>
@@ -232,8 +220,8 @@ namespace FMUSnmpUtil
             int NumberOfFonts = 0;
             int i = 0;
             int n = 100;
-            iIndex = new int[100];
-            iFType = new int[100];
+            iIndex = new int[n];
+            iFType = new int[n];
             SimpleOID oid = new SimpleOID();
             oid.oid = beginOID;
             while (m_snmp != null && m_snmp.GetNext(ref oid))
@@ -246,12 +234,12 @@ namespace FMUSnmpUtil
                 // ends the whole listing with an exception rather than skipping that row.
                 if (int.Parse(oid.data) == 3 || int.Parse(oid.data) == 5) //3:Truetype font, 5:downloadable fonts
                 {
-                    // The arrays start at 100 slots and grow by MAX_PATH (256) whenever they are
+                    // The arrays start at 100 slots and grow by FONT_LIST_GROWTH (256) whenever they are
                     // full, copying the filled part. For example, the 101st font grows them to 356
                     // and the 357th font grows them to 612.
                     if (NumberOfFonts == n)
                     {
-                        n += MAX_PATH;
+                        n += FONT_LIST_GROWTH;
                         int[] temp = iIndex;
                         iIndex = new int[n];
                         for (i = 0; i < NumberOfFonts; i++)
@@ -307,7 +295,7 @@ namespace FMUSnmpUtil
                 List<string> listOID = new List<string>();
                 List<string> listDATA = new List<string>();
 
-                string nameOID = string.Format("{0}.4.1.{1}", LJ_PCL_FONT_INFO, FontList.List[i].Index);
+                string FONTTYPE_OID = string.Format("{0}.4.1.{1}", LJ_PCL_FONT_INFO, FontList.List[i].Index);
                 string LINE_SPACINGOID = string.Format("{0}.5.1.{1}", LJ_PCL_FONT_INFO, FontList.List[i].Index);
                 string PERSISTENCE_OID = string.Format("{0}.8.1.{1}", LJ_PCL_FONT_INFO, FontList.List[i].Index);
                 string FSTORAGEOID = string.Format("{0}.9.1.{1}", LJ_PCL_FONT_INFO, FontList.List[i].Index);
@@ -318,7 +306,7 @@ namespace FMUSnmpUtil
                 string PERSISTENCE1 = string.Empty;
                 string FILESTORAGE1 = string.Empty;
 
-                listOID.Add(nameOID);
+                listOID.Add(FONTTYPE_OID);
                 listOID.Add(LINE_SPACINGOID);
                 listOID.Add(PERSISTENCE_OID);
                 listOID.Add(FSTORAGEOID);
@@ -336,11 +324,11 @@ namespace FMUSnmpUtil
                         // Types 6 and 54 are added to the base FontType, so a downloadable
                         // built-in font ends up as FONT_TYPE_PRIVATE + FONT_TYPE_BUILTIN, which is
                         // 106.
-                        if (int.Parse(FONTTYPE1) == 6 || int.Parse(FONTTYPE1) == 54)
+                        if (int.Parse(FONTTYPE1) == FONT_TYPE_BUILTIN || int.Parse(FONTTYPE1) == 54)
                         {
                             FontList.List[i].FontType += FONT_TYPE_BUILTIN;
                         }
-                        else if (int.Parse(FONTTYPE1) == 3)
+                        else if (int.Parse(FONTTYPE1) == FONT_TYPE_PRINTERFONT)
                         {
                             FontList.List[i].FontType += FONT_TYPE_PRINTERFONT;
                         }
@@ -349,15 +337,15 @@ namespace FMUSnmpUtil
                             continue;
                         }
                         lineSpacing = int.Parse(LINESPACING1);
-                        if (int.Parse(PERSISTENCE1) == 3)
+                        if (int.Parse(PERSISTENCE1) == PERSISTENCE_TEMPORARY)
                         {
                             FontList.List[i].PersistenceStatus = PERSISTENCE_TEMPORARY;
                         }
-                        else if (int.Parse(PERSISTENCE1) == 4)
+                        else if (int.Parse(PERSISTENCE1) == PERSISTENCE_STATIONARY)
                         {
                             FontList.List[i].PersistenceStatus = PERSISTENCE_STATIONARY;
                         }
-                        else if (int.Parse(PERSISTENCE1) == 5)
+                        else if (int.Parse(PERSISTENCE1) == PERSISTENCE_WORMFONT)
                         {
                             FontList.List[i].PersistenceStatus = PERSISTENCE_WORMFONT;
                         }
@@ -366,11 +354,11 @@ namespace FMUSnmpUtil
                         // reports, so they cannot match. MemType[3] holds the fixed RAM index.
                         if (int.Parse(FILESTORAGE1) == MemIndices.MemType[1])
                         {
-                            FontList.List[i].StorageType = STORAGE_DISK;
+                            FontList.List[i].StorageType = STORAGE_RAM;
                         }
                         else if (int.Parse(FILESTORAGE1) == MemIndices.MemType[2])
                         {
-                            FontList.List[i].StorageType = STORAGE_RAM;
+                            FontList.List[i].StorageType = STORAGE_HDD;
                         }
                         else if (int.Parse(FILESTORAGE1) == MemIndices.MemType[3])
                         {
@@ -381,29 +369,27 @@ namespace FMUSnmpUtil
                             FontList.List[i].StorageType = STORAGE_FLASH;
                         }
 
-                        // This is a fallback for any RAM or cache device recorded by
-                        // GetMemoryIndices in slots 0 to HDDIndexCount of HDDIndexArr.
+                        // This is a fallback for any disk recorded by GetMemoryIndices in slots
+                        // 0 to HDDIndexCount of HDDIndexArr.
                         if (FontList.List[i].StorageType == -2 && MemIndices.HDDIndexCount != -1)
                         {
                             for (int k = 0; k <= MemIndices.HDDIndexCount; k++)
                             {
                                 if (MemIndices.HDDIndexArr[k] == int.Parse(FILESTORAGE1))
                                 {
-                                    FontList.List[i].StorageType = STORAGE_RAM;
+                                    FontList.List[i].StorageType = STORAGE_HDD;
                                     break;
                                 }
                             }
                         }//end if
 
-                        string FONTID = FONT_ID_OID;
                         if (m_snmp != null)
                         {
                             // A null or empty answer leaves FontID at -2.
                             string nodeValue = m_snmp.Get(FONT_ID_OID);
-                            FONTID = nodeValue;
-                            if (nodeValue != null && FONTID != "")
+                            if (nodeValue != null && nodeValue != "")
                             {
-                                FontList.List[i].FontID = int.Parse(FONTID);
+                                FontList.List[i].FontID = int.Parse(nodeValue);
                             }
                         }
 
