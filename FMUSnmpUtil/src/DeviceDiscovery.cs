@@ -8,8 +8,6 @@ namespace FMUSnmpUtil
 {
     public class DeviceDiscovery
     {
-        public delegate void DiscoveryCallbackDelegate(DiscoveryCallbackType eType, PrintingDevice pDeviceFound);
-
         /// <summary>
         /// Both clients are created and wired to the forwarding callback here, so Initialize must
         /// be called before any discovery or the forward hits a null delegate.
@@ -57,7 +55,7 @@ namespace FMUSnmpUtil
         }
 
         /// <summary>
-        /// Dicover Local Devices using SNMData Model.Discover API.
+        /// Discovers local devices through the Discover of each SNMP client.
         /// </summary>
         public void DiscoverLocalDevices()
         {
@@ -113,12 +111,10 @@ namespace FMUSnmpUtil
 
                 while (chunklen != chunksize && range[0] <= range[1])
                 {
-                    String ipAddrStr = m_Helper.GetIPAddressAsString(range[0]);
-
-                    ipAddrList.Add(ipAddrStr);
+                    ipAddrList.Add(m_Helper.GetIPAddressAsString(range[0]));
 
                     chunklen++;
-                    m_Helper.GetIPAddressAsString(range[0]++);
+                    range[0]++;
                 }
 
                 if (ipAddrList != null)
@@ -173,7 +169,7 @@ namespace FMUSnmpUtil
                                            // The device uses a 1000 ms timeout instead of
                                            // m_Timeout so that silent addresses do not stall the
                                            // batch.
-                                           PrintingDevice device = new PrintingDevice(IPaddress, _snmpV3Info,1*1000);
+                                           PrintingDevice device = new PrintingDevice(IPaddress, _snmpV3Info, 1000);
 
                                            if (device.GetBasicInfo())
                                            {

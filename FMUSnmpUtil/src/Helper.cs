@@ -99,12 +99,10 @@ namespace FMUSnmpUtil
             }
 
             // Element 0 is the first address to scan and element 1 the last, both inclusive.
-            var ret = new UInt32[]
+            return new UInt32[]
             {
                 network, broadcast
             };
-
-            return ret;
         }
     }
 }

@@ -23,8 +23,7 @@ namespace FMUSnmpUtil
             if (!string.IsNullOrWhiteSpace(authAndEncryption))
             {
                 _authAndEncryption = authAndEncryption;
-                char spearator = '/';
-                string[] pair = authAndEncryption.Split(spearator);
+                string[] pair = authAndEncryption.Split('/');
 
                 // Input that does not split into exactly two parts, such as "MD5" alone, still
                 // updates AuthenticationWithEncryption but leaves Authentication and Encryption at
