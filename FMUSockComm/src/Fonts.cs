@@ -1,3 +1,4 @@
+using FMUDataModel;
 using FMUSnmpUtil;
 using System;
 using System.Collections.Generic;
@@ -90,7 +91,7 @@ namespace FMUSockComm
         /// looks like %storage%/.../name; the second field is the storage and the last is the file
         /// name.
         /// </summary>
-        List<Font_data> IFontUtil.GetPrinterFontList(string ipAddress, int StartingIndex, int FalshIndex, int NameIndex)
+        List<Font_data> IFontUtil.GetPrinterFontList(string ipAddress, int StartingIndex, int FlashIndex, int NameIndex)
         {
             List<Font_data> fontList = new List<Font_data>();
             var results = socket.Send2Port9100(ipAddress, query_font_file_path).Split('\r').ToList();
@@ -111,33 +112,33 @@ namespace FMUSockComm
                     var lowerFontName = font_file_name.ToLower();
                     if (lowerFontName.Contains(".ttf"))
                     {
-                        font_data.FontType = 107;
+                        font_data.FontType = (int)FontData.SupportedPDLType.TTF;
                     }
                     else if (lowerFontName.Contains(".p5") || lowerFontName.Contains(".xl") ||
                         lowerFontName.Contains(".sfnt5") || lowerFontName.Contains(".bfnt5") ||
                         lowerFontName.Contains(".hpp"))
                     {
-                        font_data.FontType = 3;
+                        font_data.FontType = (int)FontData.SupportedPDLType.PCL;
                     }
                     else if (lowerFontName.Contains(".tl") || lowerFontName.Contains(".type1") ||
                         lowerFontName.Contains(".ppd") || lowerFontName.Contains(".pfb"))
                     {
-                        font_data.FontType = 6;
+                        font_data.FontType = (int)FontData.SupportedPDLType.PS;
                     }
-                    else { font_data.FontType = -2; }
+                    else { font_data.FontType = (int)FontData.SupportedPDLType.Unknown_PDL; }
 
-                    // Only "rom" maps to 5/3; every other storage string, disk or not, maps to
-                    // 4/2.
+                    // Only "rom" maps to Permanent/ROM; every other storage string, disk or not,
+                    // maps to Downloaded/HDD.
                     if (storageType.Equals("rom"))
                     {
-                        font_data.PersistenceStatus = 5;
-                        font_data.StorageType = 3;
+                        font_data.PersistenceStatus = (int)FontData.SupportedPersistenceType.Permanent;
+                        font_data.StorageType = (int)FontData.SupportedStorageType.ROM;
 
                     }
                     else
                     {
-                        font_data.PersistenceStatus = 4;
-                        font_data.StorageType = 2;
+                        font_data.PersistenceStatus = (int)FontData.SupportedPersistenceType.Downloaded;
+                        font_data.StorageType = (int)FontData.SupportedStorageType.HDD;
 
                     }
                     fontList.Add(font_data);
@@ -151,7 +152,7 @@ namespace FMUSockComm
     
     public interface IFontUtil
     {
-        List<Font_data> GetPrinterFontList(string ipAddress, int StartingIndex, int FalshIndex, int NameIndex);
+        List<Font_data> GetPrinterFontList(string ipAddress, int StartingIndex, int FlashIndex, int NameIndex);
         int DeleteFont(string ipaddr, string fontName);
         int AddFont(string ipaddr, string fontFilePath);
     }

@@ -77,8 +77,6 @@ internal class HTTPSocketUtil
             }
             using (var client = new HttpClient())
             {
-                var req = new HttpRequestMessage(HttpMethod.Get, url);
-
                 using (FileStream fs = new FileStream(saveFilePath, FileMode.Create))
                 {
                     using (var response = await client.GetAsync(url).ConfigureAwait(false))
