@@ -37,7 +37,7 @@ namespace FMUController
         private string EXT_FRM = ".frm";
         private string EXT_PRN = ".prn";
         private string EXT_EXP = ".exp";
-        private int TYPE_OVERLAY = 5;
+        private const int TYPE_OVERLAY = 5;
 
         /// <summary>
         /// PostScript prolog that defines download_font for disk storage. It takes the font name
@@ -217,7 +217,7 @@ namespace FMUController
         /// </summary>
         public static class Cache
         {
-            private static ConcurrentDictionary<string, FontListData> mObjFontListDictonary = new ConcurrentDictionary<string, FontListData>();
+            private static ConcurrentDictionary<string, FontListData> mObjFontListDictionary = new ConcurrentDictionary<string, FontListData>();
 
             /// <summary>
             /// A list containing any blank-named font is dropped from the cache as a side effect,
@@ -244,7 +244,7 @@ namespace FMUController
                 {
                     FontListData fontListData;
 
-                    if (mObjFontListDictonary.TryGetValue(pIPAddress, out fontListData))
+                    if (mObjFontListDictionary.TryGetValue(pIPAddress, out fontListData))
                     {
                         return fontListData;
                     }
@@ -268,11 +268,11 @@ namespace FMUController
                 bool status = true;
                 try
                 {
-                    FontListData newFontListData = mObjFontListDictonary.GetOrAdd(pIPAddress, pFontListData);
+                    mObjFontListDictionary.GetOrAdd(pIPAddress, pFontListData);
                 }
                 catch (Exception ex)
                 {
-                    mObjFontListDictonary.TryRemove(pIPAddress, out pFontListData);
+                    mObjFontListDictionary.TryRemove(pIPAddress, out pFontListData);
                     status = false;
                     Logger.Log(ex);
                 }
@@ -289,7 +289,7 @@ namespace FMUController
                 try
                 {
                     FontListData fontListData;
-                    mObjFontListDictonary.TryRemove(pIPAddress, out fontListData);
+                    mObjFontListDictionary.TryRemove(pIPAddress, out fontListData);
                 }
                 catch (Exception ex)
                 {
@@ -310,7 +310,7 @@ namespace FMUController
         /// <param name="pStartingIndex">
         /// Index of the PJL downloadable fonts residing in (SNMP walk OID) 1.3.6.1.4.1.253.8.88.1.1.2.1 
         /// </param>
-        /// <param name="pFalshIndex">
+        /// <param name="pFlashIndex">
         /// Index of the PJL flash fonts residing in (SNMP walk OID) 1.3.6.1.4.1.253.8.88.1.1.3.1.
         /// </param>
         /// <param name="pNameIndex">
@@ -319,7 +319,7 @@ namespace FMUController
         /// <param name="clearcacheflag">flag to clear the cache</param>
         /// <returns></returns>
         public FontListData ReadPrinterFonts(string pIPAddress, int pStartingIndex,
-            int pFalshIndex, int pNameIndex, bool clearcacheflag = false, bool isReadFromSocket = false)
+            int pFlashIndex, int pNameIndex, bool clearcacheflag = false, bool isReadFromSocket = false)
         {
              if (clearcacheflag)
             {
@@ -338,8 +338,8 @@ namespace FMUController
             }
 
             // If we come here, we shall load printer fonts form printer and cache the font list.
-            fontList = ReaderFonts_Internal(pIPAddress, pStartingIndex,
-                pFalshIndex, pNameIndex, isReadFromSocket);
+            fontList = ReadPrinterFonts_Internal(pIPAddress, pStartingIndex,
+                pFlashIndex, pNameIndex, isReadFromSocket);
             // The entry was removed above whenever a reload was needed. The fresh list is
             // therefore stored unless another thread added one in between.
             FontUtility.Cache.AddFontList(pIPAddress, fontList);
@@ -552,8 +552,7 @@ namespace FMUController
             // Other devices delete by the font's SNMP Index using the write community. The font
             // name is not used.
             SNMPFontUtil snmpFontUtil = new SNMPFontUtil(pIPAddress, _snmpV3Info, 30000, "private");
-            int nIndex = fntData.Index;
-            return snmpFontUtil.DeleteFont(pIPAddress, nIndex);
+            return snmpFontUtil.DeleteFont(pIPAddress, fntData.Index);
         }
 
         //returns TRUE if the given file is valid
@@ -733,7 +732,7 @@ namespace FMUController
                     {
                         if (HasExt(szFilename, EXT_PRN))
                         {
-                            PrintingFontType.Type = (ushort)TYPE_OVERLAY;
+                            PrintingFontType.Type = TYPE_OVERLAY;
                         }
                         else
                         {
@@ -798,11 +797,11 @@ namespace FMUController
 
                     foreach (string currfile in ListofFilesToDownload)
                     {
-                        // With nConnectivity 2 the file goes over port 9100 when the printer
+                        // On a network connection the file goes over port 9100 when the printer
                         // reports it, else over LPR with queue name "FMU". A zero result stops the
                         // loop and later files are not sent. Any other connectivity goes to the
                         // spooler queue, and its result is not checked.
-                        if (pPrinterData.nConnectivity == 2)
+                        if (pPrinterData.nConnectivity == (int)ConnectivityType.CONNECTIVITY_NETWORK)
                         {
                         // if printer supports 9100 port we use that to download font
                         if (pPrinterData.lPort9100 == 1)
@@ -848,13 +847,12 @@ namespace FMUController
             // removing that character and the 7 after it (or up to the end): with '@' at index
             // 100, bytes 100 to 107 are dropped. A file with no '@' is kept whole. The trimmed
             // temp file then falls into the type 4 branch.
-            if (FontType.Type == 5)
+            if (FontType.Type == TYPE_OVERLAY)
             {
                 szFontName = pFontData.FontID.ToString();
                 string pclToPsFilePath = Path.GetTempPath() + "tmpMacroFile.tmp";
                 _converterUtil.ConvertPrnToMacro(szFileName, pclToPsFilePath, pFontData.FontID, pPrinterData.ModelName);//just to deal file
-                byte[] file;
-                file = File.ReadAllBytes(szFileName);
+                byte[] file = File.ReadAllBytes(szFileName);
 
                 //delete useless character @
                 string tempfilePath = Path.GetTempPath() + "tmpFile.tmp";
@@ -886,8 +884,7 @@ namespace FMUController
 
                 if (!bExportToFile)
                 {
-                    string tempFile = Path.GetTempPath() + "tmpPrintFile.tmp";
-                    strPCLFilePath = tempFile;
+                    strPCLFilePath = Path.GetTempPath() + "tmpPrintFile.tmp";
                 }
 
                 // The macro name must be numeric, for example "12" gives FontID 12. Any other text
@@ -916,8 +913,7 @@ namespace FMUController
             {
                 if (!bExportToFile)
                 {
-                    string tempFile = Path.GetTempPath() + "tmpPrintFile.tmp";
-                    strPrnFilePath = tempFile;
+                    strPrnFilePath = Path.GetTempPath() + "tmpPrintFile.tmp";
                 }
 
                 // The top bit 32768 in the subtype marks a file that is first converted PFB to PFA
@@ -968,24 +964,21 @@ namespace FMUController
             }
             else if (FontType.Type == 1) //download PJL Macro.
             {
-                // FontTypeFlag chooses the target for a TrueType file. The literal 2 returned on
-                // conversion failure equals INVALID_TTF_FILE.
+                // FontTypeFlag chooses the target for a TrueType file.
                 if (FontTypeFlag == FontData.SupportedPDLType.PS)
                 {
-                    string outPFAFilePath = "";
                     if (!bExportToFile)
                     {
-                        string tempFile = Path.GetTempPath() + "tmpPrintFile.tmp";
-                        strPrnFilePath = tempFile;
+                        strPrnFilePath = Path.GetTempPath() + "tmpPrintFile.tmp";
                     }
 
-                    outPFAFilePath = Path.GetTempPath() + "tmpPfa.tmp";
+                    string outPFAFilePath = Path.GetTempPath() + "tmpPfa.tmp";
                     ret = (int)_converterUtil.TtfToPFA(szFileName, outPFAFilePath);
 
                     if (ret != 0)
                     {
                         File.Delete(outPFAFilePath);
-                        return 2;
+                        return INVALID_TTF_FILE;
                     }
 
                     StringBuilder sFontName = new StringBuilder(256);
@@ -1060,7 +1053,7 @@ namespace FMUController
                     if (ret != 0)
                     {
                         File.Delete(outPCLFilePath);
-                        return 2;
+                        return INVALID_TTF_FILE;
                     }
 
                     bIsMacro = false;
@@ -1089,9 +1082,8 @@ namespace FMUController
                     //Generate PCL file
                     if (!bExportToFile)
                     {
-                        string tempFile = Path.GetTempPath() + "tmpPrintFile.tmp";
-                        strPCLFilePath = tempFile;
-                        File.Delete(tempFile);
+                        strPCLFilePath = Path.GetTempPath() + "tmpPrintFile.tmp";
+                        File.Delete(strPCLFilePath);
                     }
 
                     string outPCLFilePath = Path.GetTempPath() + "tmpPcl.tmp";
@@ -1099,7 +1091,7 @@ namespace FMUController
                     if (ret != 0)
                     {
                         File.Delete(outPCLFilePath);
-                        return 2;
+                        return INVALID_TTF_FILE;
                     }
 
                     bIsMacro = false;
@@ -1125,15 +1117,14 @@ namespace FMUController
                     //Generate PS file
                     if (!bExportToFile)
                     {
-                        string tempFile = Path.GetTempPath() + "tmpPrintFile.tmp";
-                        strPrnFilePath = tempFile;
+                        strPrnFilePath = Path.GetTempPath() + "tmpPrintFile.tmp";
                     }
                     string psFilePath = Path.GetTempPath() + "tmpPcl.tmp";
                     ret = (int)_converterUtil.TtfToPFA(szFileName, psFilePath);
                     if (ret != 0)
                     {
                         File.Delete(psFilePath);
-                        return 2;
+                        return INVALID_TTF_FILE;
                     }
 
                     StringBuilder sFontName = new StringBuilder(256);
@@ -1214,8 +1205,7 @@ namespace FMUController
             // therefore lands at the chosen path only when that path contains ".exp".
             if (strPrnFilePath.IndexOf(".exp") == -1)
             {
-                string tempFile = Path.GetTempPath() + "tmpPrintFile.tmp";
-                strPrnFilePath = tempFile;
+                strPrnFilePath = Path.GetTempPath() + "tmpPrintFile.tmp";
             }
 
             //Add :/disk0 for NPx
@@ -1257,7 +1247,7 @@ namespace FMUController
                 case 1:
                     if (bIsNSeries == true)
                     {
-                        finalmsg = ("\r\n");
+                        finalmsg = "\r\n";
                     }
                     else
                     {
@@ -1265,7 +1255,7 @@ namespace FMUController
                     }
                     break;
                 case 2:
-                    finalmsg = ("\r\n");
+                    finalmsg = "\r\n";
                     break;
             }
 
@@ -1323,20 +1313,20 @@ namespace FMUController
                             // Macro with no disk macro: prefix ESC&f{id}y0X is 6+n bytes and
                             // trailer ESC&f{id}y1X10X is 9+n bytes. For ID 12 (n=2) that adds
                             // 15+4=19.
-                            SIZE += (long)(15 + 2 * strSize.Length);
+                            SIZE += 15 + 2 * strSize.Length;
                         }
 
                         if (bAddPCLMacroID && bDiscPCLMacro)
                         {
                             // ESC&f{id}y is 4+n bytes; for ID 12 that adds 6.
-                            SIZE += (long)(4 + strSize.Length);
+                            SIZE += 4 + strSize.Length;
                         }
                     }
                     else
                     {
                         // Soft font: prefix ESC*c{id}D is 4+n bytes and trailer ESC*c5F is 5
                         // bytes. For ID 12 that adds 9+2=11.
-                        SIZE += (long)(9 + strSize.Length);
+                        SIZE += 9 + strSize.Length;
                     }
                 }
             }
@@ -1421,8 +1411,7 @@ namespace FMUController
             //Except of ".frm" cases, this is necessary for .exp cases.
             if (strPCLFilePath.IndexOf(".exp") == -1)
             {
-                string tempFile = Path.GetTempPath() + "tmpPrintFile.tmp";
-                strPCLFilePath = tempFile;
+                strPCLFilePath = Path.GetTempPath() + "tmpPrintFile.tmp";
             }
 
             string toFile = pjlstatus;
@@ -1436,7 +1425,6 @@ namespace FMUController
                 toFile += pjlfilemanagementcmd;
             }
 
-            int MacroIDToUse = FontMacroID;
             if (bPCLFontID == true)
             {
                 string sMacroIDCmd = "";
@@ -1445,16 +1433,16 @@ namespace FMUController
                     if (pPrinterData.ModelName.IndexOf("6605") <= -1 &&
                     pPrinterData.ModelName.IndexOf("6600") <= -1 && pPrinterData.ModelName.IndexOf("3610") <= -1 && pPrinterData.ModelName.IndexOf("3615") <= -1 && bDiscPCLMacro == false)
                     {
-                        sMacroIDCmd = string.Format("\u001B&f{0}y0X", MacroIDToUse);
+                        sMacroIDCmd = string.Format("\u001B&f{0}y0X", FontMacroID);
                     }
                     if (bAddPCLMacroID && bDiscPCLMacro)
                     {
-                        sMacroIDCmd = string.Format("\u001B&f{0}y", MacroIDToUse);
+                        sMacroIDCmd = string.Format("\u001B&f{0}y", FontMacroID);
                     }
                 }
                 else
                 {
-                    sMacroIDCmd = string.Format("\u001B*c{0}D", MacroIDToUse);// install symbol set
+                    sMacroIDCmd = string.Format("\u001B*c{0}D", FontMacroID);// install symbol set
                 }
 
                 toFile += sMacroIDCmd;
@@ -1530,11 +1518,11 @@ namespace FMUController
                             {
                                 // The two forms differ only in the case of x. Both have the same
                                 // length, so the SIZE sum above holds for either.
-                                toFile = string.Format("\u001B&f{0}y1X10X\u001B%-12345X", MacroIDToUse);
+                                toFile = string.Format("\u001B&f{0}y1X10X\u001B%-12345X", FontMacroID);
                             }
                             else
                             {
-                                toFile = string.Format("\u001B&f{0}y1x10X\u001B%-12345X", MacroIDToUse);
+                                toFile = string.Format("\u001B&f{0}y1x10X\u001B%-12345X", FontMacroID);
                             }
                         }
                         else
@@ -1685,8 +1673,8 @@ namespace FMUController
         /// is true only when at least one font remains. Numeric types are cast straight into the
         /// enums.
         /// </summary>
-        private FontListData ReaderFonts_Internal(string pIPAddress, int pStartingIndex,
-            int pFalshIndex, int pNameIndex, bool isReadFromSocket = false)
+        private FontListData ReadPrinterFonts_Internal(string pIPAddress, int pStartingIndex,
+            int pFlashIndex, int pNameIndex, bool isReadFromSocket = false)
         {
             FontListData fontList = new FontListData();
             fontList.IsFontsLoaded = false;
@@ -1703,7 +1691,7 @@ namespace FMUController
                 SNMPFontUtil snmpFontUtil = new SNMPFontUtil(pIPAddress, _snmpV3Info, 30000, "public");
 
                 listFontData = snmpFontUtil.GetPrinterFontList(pIPAddress, pStartingIndex,
-                    pFalshIndex, pNameIndex);
+                    pFlashIndex, pNameIndex);
             }
 
             Logger.Log(pIPAddress + "GetFonts Call...");
@@ -1789,7 +1777,7 @@ namespace FMUController
                 {
                     if (HasExt(szFilename, EXT_PRN))
                     {
-                        PrintingFontType.Type = (ushort)TYPE_OVERLAY;
+                        PrintingFontType.Type = TYPE_OVERLAY;
                     }
                     else
                     {
