@@ -49,11 +49,11 @@ namespace FMUController
                 // when the key itself does not exist.
                 this._snmpV3Info.SetAuthenticationAndEncryption((string)Registry.GetValue(rkRoot, "AuthenticationEncryption", "MD5 / DES"));
                 this._snmpV3Info.UserName = (string)Registry.GetValue(rkRoot, "UserName", "");
-                byte[] strAuthEncrypted = (byte[])Registry.GetValue(rkRoot, "AuthenticationPassword", null);
-                _snmpV3Info.AuthPassword = this._encryptionUtility.AES_Decryption(strAuthEncrypted);
+                byte[] authPasswordEncrypted = (byte[])Registry.GetValue(rkRoot, "AuthenticationPassword", null);
+                _snmpV3Info.AuthPassword = this._encryptionUtility.AES_Decryption(authPasswordEncrypted);
 
-                byte[] strPrivEncrypted = (byte[])Registry.GetValue(rkRoot, "PrivacyPassword", null);
-                _snmpV3Info.PrivacyPassword = this._encryptionUtility.AES_Decryption(strPrivEncrypted);
+                byte[] privacyPasswordEncrypted = (byte[])Registry.GetValue(rkRoot, "PrivacyPassword", null);
+                _snmpV3Info.PrivacyPassword = this._encryptionUtility.AES_Decryption(privacyPasswordEncrypted);
 
                 // All utilities share this one SNMPV3Info instance. UpdateSNMPV3Info later passes
                 // a new one only to the font and discovery utilities.
@@ -91,7 +91,7 @@ namespace FMUController
             // Initialize logger with default settings.
             Logger.SetLogFile(strLogFileName, "FMU", null, "log", null, null, true, false, true, "    ");
 
-            if (true == this._appConfig.IsLogEnabled)
+            if (this._appConfig.IsLogEnabled)
             {
                 Logger.StartLogging();
             }
@@ -151,7 +151,7 @@ namespace FMUController
 
         public FontListData GetFontList(string ipAddress, bool cacheFlag = false)
         {
-            FontListData oList = this.ReadPrinerFonts(ipAddress, cacheFlag);
+            FontListData oList = this.ReadPrinterFonts(ipAddress, cacheFlag);
             this._persistentPrinter.UpdateFontListData(ipAddress, oList);
 
             return oList;
@@ -199,7 +199,7 @@ namespace FMUController
         //============
         //Private
         //============
-        private FontListData ReadPrinerFonts(string ipAddress, bool Clearcacheflag = false)
+        private FontListData ReadPrinterFonts(string ipAddress, bool Clearcacheflag = false)
         {
             FontListData os = new FontListData();
             try
@@ -312,19 +312,19 @@ namespace FMUController
 
 
             FontUtility.eFontErrorCode eStatus;
-            //PCL6 and PCL5
+            //PS and PCL
             if (oFont.TargetPDLType == FontData.SupportedPDLType.PSANDPCL && oFont.PDLType == FontData.SupportedPDLType.TTF)
             {
-                FontUtility.eFontErrorCode bPCL6Status = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PS);
-                FontUtility.eFontErrorCode bPCL5Status = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PCL);
-                eStatus = bPCL6Status | bPCL5Status;
+                FontUtility.eFontErrorCode ePSStatus = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PS);
+                FontUtility.eFontErrorCode ePCLStatus = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PCL);
+                eStatus = ePSStatus | ePCLStatus;
             }
-            //PCL6
+            //PS
             else if (oFont.TargetPDLType == FontData.SupportedPDLType.PS)
             {
                 eStatus = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PS);
             }
-            //PCL5
+            //PCL
             else if (oFont.TargetPDLType == FontData.SupportedPDLType.PCL)
             {
                 eStatus = this._fontUtility.SendFontToPrinter(oPrinter, oFont, false, "", FontData.SupportedPDLType.PCL);
