@@ -15,7 +15,7 @@ namespace FMUController
         private DeviceDiscovery _deviceDiscovery;
         private PrinterListData _listPrinterData;
         private PrinterProfileDictionary _dictPrinterProfileData;
-        private bool _isAdavancedSearch = false;
+        private bool _isAdvancedSearch = false;
         private SNMPV3Info _snmpV3Info;
 
         private Thread _discoveryThread;
@@ -76,7 +76,6 @@ namespace FMUController
                 string strName = oDeviceFound.GetName();
                 string strModel = oDeviceFound.GetProduct();
                 string sSysObjId = oDeviceFound.GetSysObjId();
-                bool bIsObrefen = oDeviceFound.GetIsObrefenDevice();
 
                 PrinterProfileData oProfileData;
                 if (!this._dictPrinterProfileData.TryGetValue(sSysObjId, out oProfileData))
@@ -135,7 +134,7 @@ namespace FMUController
             printer.lPort9100 = oProfileData.Port9100;
             printer.MimicPath = oProfileData.Mimic;
             printer.PCLMacro = oProfileData.PCLMacro;
-            printer.nConnectivity = 2;
+            printer.nConnectivity = (int)ConnectivityType.CONNECTIVITY_NETWORK;
             printer.PCLFormat16Support = Convert.ToBoolean(oProfileData.PCLFormat16);
             printer.SupportFlashIfNoHDD = oProfileData.SupportFlashIfNoHDD;
             // The profile's model name replaces the reported one only when it is longer than one
@@ -159,9 +158,8 @@ namespace FMUController
         {
             if (!this.IsDiscoveringPrinters)
             {
-                this._deviceDiscovery = null;
                 this._deviceDiscovery = new DeviceDiscovery(this._snmpV3Info);
-                this._isAdavancedSearch = false;
+                this._isAdvancedSearch = false;
             }
 
             this._deviceDiscovery.Initialize(this.DiscoveryCallback);
@@ -183,10 +181,9 @@ namespace FMUController
         {
             if (!this.IsDiscoveringPrinters)
             {
-                this._deviceDiscovery = null;
                 this._deviceDiscovery = new DeviceDiscovery(this._snmpV3Info);
                 this._deviceDiscovery.Initialize(this.DiscoveryCallback);
-                this._isAdavancedSearch = true;
+                this._isAdvancedSearch = true;
             }
 
             this._discoveryThread = new Thread(() =>
@@ -207,14 +204,12 @@ namespace FMUController
         public bool AddPrinter(string strIPAddress, ref PrinterData printer)
         {
             PrintingDevice oDeviceFound = new PrintingDevice(strIPAddress, _snmpV3Info);
-            bool bFound = false;
-            bFound = this._deviceDiscovery.VerifyPrinterIP(ref oDeviceFound);
+            bool bFound = this._deviceDiscovery.VerifyPrinterIP(ref oDeviceFound);
             if (bFound)
             {
                 string strName = oDeviceFound.GetName();
                 string strModel = oDeviceFound.GetProduct();
                 string sSysObjId = oDeviceFound.GetSysObjId();
-                bool bIsObrefen = oDeviceFound.IsObrefenDevice(sSysObjId);
 
                 PrinterProfileData oProfileData;
                 if (!this._dictPrinterProfileData.TryGetValue(sSysObjId, out oProfileData))
@@ -322,7 +317,7 @@ namespace FMUController
         {
             if (this._discoveryThread != null)
             {
-                if (this._isAdavancedSearch)
+                if (this._isAdvancedSearch)
                 {
                     this._deviceDiscovery.StopExtendSearchAsyncTask();
                 }
