@@ -78,7 +78,7 @@ namespace FMUController
 		{
 			get
 			{
-				return TelemetryKey == PROD_KEY ? true : false;
+				return TelemetryKey == PROD_KEY;
 			}
 		}
 

@@ -69,7 +69,7 @@ namespace FMUController
 				IntPtr ConvertPrnToMacroFPtr = NativeDlls.GetProcAddress(_ConverterDll, "ConvertPrnToMacro");
 				if (ConvertPrnToMacroFPtr != IntPtr.Zero)
 				{
-					_ConvertPrnToMacroDelegate = Marshal.GetDelegateForFunctionPointer(ConvertPrnToMacroFPtr, typeof(ConvertPrnToMacroDelegate))
+					_ConvertPrnToMacro = Marshal.GetDelegateForFunctionPointer(ConvertPrnToMacroFPtr, typeof(ConvertPrnToMacroDelegate))
 						as ConvertPrnToMacroDelegate;
 				}
 			}
@@ -123,7 +123,7 @@ namespace FMUController
 
 		public int ConvertPrnToMacro(string szFileName, string OutFileName, int nMacroID, string DeviceName)
 		{
-			return (_ConvertPrnToMacroDelegate(szFileName, OutFileName, nMacroID,DeviceName));
+			return _ConvertPrnToMacro(szFileName, OutFileName, nMacroID, DeviceName);
 		}
 
 		private const string DLL_NAME = @"converter.dll";
@@ -133,6 +133,6 @@ namespace FMUController
 		GetFontTypeNameDelegate _GetFontTypeName;
 		PfbToPFADelegate _PfbToPFA;
 		IntPtr _ConverterDll = IntPtr.Zero;
-		ConvertPrnToMacroDelegate _ConvertPrnToMacroDelegate;
+		ConvertPrnToMacroDelegate _ConvertPrnToMacro;
 	}
 }

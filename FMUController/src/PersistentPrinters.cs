@@ -100,8 +100,8 @@ namespace FMUController
 					PrinterData pPrinter = _printerListData[i];
 					//Test connection for the added printer
 					DeviceDiscovery deviceDiscovery = new DeviceDiscovery(snmpV3Info, 30000, "public");
-					PrintingDevice privateDevice = new PrintingDevice(pPrinter.IPAddress, snmpV3Info, 30000, "public");
-					bool isSuccess = deviceDiscovery.VerifyPrinterIP(ref privateDevice);
+					PrintingDevice printingDevice = new PrintingDevice(pPrinter.IPAddress, snmpV3Info, 30000, "public");
+					bool isSuccess = deviceDiscovery.VerifyPrinterIP(ref printingDevice);
 					if (!isSuccess)
 					{
 						Logger.Log(pPrinter.IPAddress + "This printer can't be traced, hence removing from Persistent Printer list", Logger.Severity.Info);
