@@ -15,7 +15,7 @@ namespace FMUDataModel
             FontList = new FontListData();
             // Builds the default picture path from the local path of the executing assembly's
             // CodeBase directory plus the PrinterMimic subfolder.
-            MimicPath = System.IO.Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath) + "\\PrinterMimic\\Mimic_XX_Obrefen_48x48.png");
+            MimicPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath) + "\\PrinterMimic\\Mimic_XX_Obrefen_48x48.png";
         }
         public string IPAddress { get; set; }
         public string ModelName { get; set; }
