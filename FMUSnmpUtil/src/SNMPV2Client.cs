@@ -315,16 +315,15 @@ namespace FMUSnmpUtil
             }
             catch (Lextm.SharpSnmpLib.Messaging.TimeoutException ex)
             {
-                // These messages are labelled SNMPV3client although they come from the v2 client.
-                Logger.Log(string.Format("SNMPV3client::Set() - IP={0}, OID={1}, value={2} TimeoutException={3}", m_printerIPEndPoint.Address, oid, value, ex.Message), Logger.Severity.INFORM_ONCE);
+                Logger.Log(string.Format("SNMPV2client::Set() - IP={0}, OID={1}, value={2} TimeoutException={3}", m_printerIPEndPoint.Address, oid, value, ex.Message), Logger.Severity.INFORM_ONCE);
             }
             catch (ErrorException ex)
             {
-                Logger.Log(string.Format("SNMPV3client::Set() - IP={0}, OID={1}, value={2} ErrorException={3}", m_printerIPEndPoint.Address, oid, value, ex.Message), Logger.Severity.INFORM_ONCE);
+                Logger.Log(string.Format("SNMPV2client::Set() - IP={0}, OID={1}, value={2} ErrorException={3}", m_printerIPEndPoint.Address, oid, value, ex.Message), Logger.Severity.INFORM_ONCE);
             }
             catch (SnmpException ex)
             {
-                Logger.Log(string.Format("SNMPV3client::Set() - IP={0}, OID={1}, value={2} SnmpException={3}", m_printerIPEndPoint.Address, oid, value, ex.Message), Logger.Severity.INFORM_ONCE);
+                Logger.Log(string.Format("SNMPV2client::Set() - IP={0}, OID={1}, value={2} SnmpException={3}", m_printerIPEndPoint.Address, oid, value, ex.Message), Logger.Severity.INFORM_ONCE);
             }
 
             return false;

@@ -45,14 +45,14 @@ internal class SocketCommunication
                 sockClient.Connect(ipAddress, 9100);
                 if (!sockClient.Connected)
                 {
-                    Trace.TraceError("Sonnect connection Failure!!!");
+                    Trace.TraceError("Socket connection Failure!!!");
                     sockClient.Close();
                     return "";
                 }
 
                 if (sockClient.Send(inputBuffer) == 0)
                 {
-                    Trace.TraceError("Sonnect connection Failure!!!");
+                    Trace.TraceError("Socket connection Failure!!!");
                 }
 
                 // The port gives no end-of-reply marker, so the code waits a fixed three seconds
