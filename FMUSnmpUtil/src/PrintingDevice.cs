@@ -127,8 +127,6 @@ namespace FMUSnmpUtil
         {
 	        bool success = false;
 
-            // Hostname will readily give you the domain name from GetHostByName.
-            string hostName = Dns.GetHostName();
             rDNS = Dns.GetHostEntry(sIP).HostName;
 
 	        return success;

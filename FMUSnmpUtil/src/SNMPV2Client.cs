@@ -211,7 +211,7 @@ namespace FMUSnmpUtil
                 Variable oid = new Variable(new ObjectIdentifier(simpleOID.oid));
                 List<Variable> oidList = new List<Variable>();
                 oidList.Add(oid);
-                IList<Variable> temp = Messenger.Get(VersionCode.V2, m_printerIPEndPoint, new OctetString(m_CommunityString), oidList, m_Timeout);
+                Messenger.Get(VersionCode.V2, m_printerIPEndPoint, new OctetString(m_CommunityString), oidList, m_Timeout);
                 // The GetNext response's first varbind replaces the caller's oid, so calling this
                 // repeatedly walks the tree one object at a time.
                 ISnmpMessage response = new GetNextRequestMessage(0, VersionCode.V2, new OctetString(m_CommunityString), oidList).GetResponse(m_Timeout, m_printerIPEndPoint);
