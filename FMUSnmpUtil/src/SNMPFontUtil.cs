@@ -51,7 +51,7 @@ namespace FMUSnmpUtil
             int result = 1;
             // The index is embedded in a command string that names the font-info table. The action
             // code and this string are sent together in one Set request.
-            string command = string.Format("OI=1.3.6.1.4.1.253.8.57.3.1.1:OV={0}:", index);
+            string command = string.Format("OI={0}:OV={1}:", LJ_PCL_FONT_INFO, index);
 
             string SNMP_ACTION_OID = "1.3.6.1.4.1.253.8.53.5.2.1.2.1";
             string SNMP_EXECUTE_COMBIIUNTERPRINTER = "1.3.6.1.4.1.253.8.53.5.2.1.3.1";
